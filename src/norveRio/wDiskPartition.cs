@@ -505,9 +505,8 @@ namespace norveRio
 				wGptHeader gptHeaderRow = new wGptHeader(data, 0);
 				// wGptHeaderRow -> 반환값
 				GptHeader gptHeader = new GptHeader(gptHeaderRow);
-				// Zeroing is done on the raw header copy only; the GptHeader object already holds
-				// the stored CRC, which is compared below against a CRC of the unmodified data
-				// buffer.
+				// gptHeaderRow writes through to data: the GptHeader copy keeps the stored CRC,
+				// which is compared below against the CRC of data with its CRC field zeroed.
 				gptHeaderRow.headerCRC32 = 0;
 				// 시그너처가 아니면 리턴
 				if (gptHeader.signature.SequenceEqual(Encoding.ASCII.GetBytes("EFI PART")) == false)

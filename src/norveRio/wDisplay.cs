@@ -236,7 +236,7 @@ namespace norveRio {
 					devMode.dmPelsWidth = swapValue;
 				}
 				devMode.dmDisplayOrientation = (int)orientation;
-				devMode.dmFields |= 0x00000001;
+				devMode.dmFields |= 0x00000080;
 			}
 			return devMode;
 		}

@@ -64,7 +64,7 @@ namespace norveRio
             {
                 return deserializeJsonFromString((encoding ?? Encoding.UTF8).GetString(bytes));
             }
-            catch { return false; }
+            catch { return null; }
         }
 
         public static object deserializeJsonFromFile(string fileName, Encoding encoding = null)
@@ -74,7 +74,7 @@ namespace norveRio
             {
                 return deserializeJsonFromString(File.ReadAllText(fileName, encoding ?? Encoding.Default));
             }
-            catch { return false; }
+            catch { return null; }
         }
 
         /// <summary>

@@ -1,0 +1,6 @@
+namespace norveRio {
+	public enum wWmscSocketType : byte {
+		Client = 1,
+		Server = 2,
+	}
+}
