@@ -345,6 +345,7 @@ namespace ObvaZa
             live.cpuStr = null;
             live.diskErrorMessage = null;
             live.diskPerfDatas = null;
+            live.diskSpeeds = null;
             live.dumpFileCount = 0;
             live.freePhysicalMemory = null;
             live.isOnline = false;

@@ -9,7 +9,7 @@ namespace TalveVel._Main
     public partial class DiskPerfControl : UserControl
     {
         /// <summary>
-        /// Only loads the layout; the grid has no content.
+        /// Shows the List&lt;DiskPerfData&gt; given as DataContext.
         /// </summary>
         public DiskPerfControl()
         {

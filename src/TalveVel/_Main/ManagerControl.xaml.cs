@@ -50,7 +50,7 @@ namespace TalveVel._Main
                         tempManager._id = manager._id.ToLowerInvariant();
                         tempManager.lastLoginDate = manager.lastLoginDate;
                         tempManager.name = manager.name;
-                        tempManager.nsmIds = manager.nsmIds;
+                        tempManager.syravanIds = manager.syravanIds;
                         tempManager.pw = manager.pw;
                         tempManager.registerDate = manager.registerDate;
                         tempManager.tel = manager.tel;

@@ -5,7 +5,7 @@ namespace TalveVel._Main
     public partial class UsageControl : UserControl
     {
         /// <summary>
-        /// An empty control that only loads its layout.
+        /// Shows the Usage given as DataContext.
         /// </summary>
         public UsageControl()
         {

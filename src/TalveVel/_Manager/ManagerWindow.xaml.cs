@@ -95,7 +95,7 @@ namespace TalveVel._Manager
                 managerTypeComboBox.IsEnabled = (manager._id != App.id);
                 managerTypeComboBox.SelectedIndex = (int)manager.type;
 
-                nsmIdsTextBox.Text = manager.nsmIdsStr;
+                nsmIdsTextBox.Text = manager.syravanIdsStr;
             }
             else
             {
