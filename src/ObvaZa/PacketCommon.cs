@@ -105,6 +105,11 @@ namespace ObvaZa
             ClientSpecResponse = 61,
             ResetDbRequest = 62,
             PowerSaving = 63,
+            // wmsc link: the link's socket id, and relayed remote-control connections.
+            SocketIdResponse = 64,
+            RelayOpen = 65,
+            RelayData = 66,
+            RelayClose = 67,
         }
     }
 }

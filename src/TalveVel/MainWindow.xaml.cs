@@ -55,9 +55,9 @@ namespace TalveVel
                 {
                     if (wCommon.getTimerMs() - lastActionTime >= 2 * 3600000)
                     {
-                        this.notifyIcon.Dispose();
                         this.isClosePosted = true;
                         this.Close();
+                        return;
                     }
 
                     this.storeControl.refreshButton_Click(null, null);

@@ -80,8 +80,8 @@ namespace TalveVel
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Backspace goes to the parent of the folder actually listed (listView.Tag), not of
-            // whatever is typed in the text box.
-            if (e.Key == Key.Back)
+            // whatever is typed in the text box; in a text box it deletes a character.
+            if (e.Key == Key.Back && !(e.OriginalSource is TextBox))
             {
                 string directory = listView.Tag as string;
                 if (directory == null) return;

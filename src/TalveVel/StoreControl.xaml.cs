@@ -90,6 +90,7 @@ namespace TalveVel
                                 Server _server = _store.servers?.Find(i => i._id == _id) ?? new Server();
 
                                 _server._id = _id;
+                                _server.bindIp = server.bindIp;
                                 _server.isDisabled = server.isDisabled;
                                 _server.lastOpenedIpUInt = server.lastOpenedIpUInt;
                                 _server.name = server.name;

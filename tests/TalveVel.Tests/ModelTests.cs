@@ -9,8 +9,9 @@ using Xunit;
 namespace TalveVel.Tests
 {
     /// <summary>
-    /// Store, Manager and Log keep static maps, so their tests run in one class, one at a time.
+    /// Store, Manager and Log keep static maps, so their tests run in one collection, one at a time.
     /// </summary>
+    [Collection("Store map")]
     public class ModelTests
     {
         private static List<T> json<T>(string text) where T : class

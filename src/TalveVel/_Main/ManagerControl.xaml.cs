@@ -6,10 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using NsmAgent;
-using NsmAgent.ServerControl;
-using NsmAgent._Store;
-using NsmAgent._Server;
 using ObvaZa;
 using norveRio;
 
@@ -151,7 +147,7 @@ namespace TalveVel._Main
             }
 
             var managerWindow = new _Manager.ManagerWindow { Owner = Window.GetWindow(this), _bossId = _managerListViewSelectedManager._bossId };
-            managerWindow.type = _managerListViewSelectedManager._id == App.id ? _Manager.ManagerWindow.Type.Modify : _Manager.ManagerWindow.Type.AnotherModify;
+            managerWindow.type = _managerListViewSelectedManager._id == App.id ? _Manager.ManagerWindow.Type.ModifyMe : _Manager.ManagerWindow.Type.ModifyAnother;
             managerWindow.manager = _managerListViewSelectedManager;
             managerWindow.ShowDialog();
 

@@ -1,4 +1,3 @@
-using TalveVel.wWindow;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;

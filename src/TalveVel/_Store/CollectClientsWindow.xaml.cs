@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using norveRio;
-using wmsc;
 using ObvaZa;
 
 namespace TalveVel._Store

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using norveRio;
-using wmsc;
 using ObvaZa;
 
 namespace TalveVel._Store

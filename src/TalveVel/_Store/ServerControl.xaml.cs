@@ -896,7 +896,7 @@ namespace TalveVel._Store
 
                 norveRio.wHttpClientContext c = await norveRio.wHttpClient.request("http", App.domainSet, "/Manager/DiskMemoModify", null, new norveRio.wHttpClientContext()
                 {
-                    requestContent = $"auth={App.auth}&socketId={App.wmscManager?.getSocketIdAsHexString()}&_storeId={store._id}" + norveRio.wCommon.arrayConcatenate(disks, null, (i) => $"&diskKey={disks[0].key}&diskMemo={disks[0].memo}"),
+                    requestContent = $"auth={App.auth}&socketId={App.wmscManager?.getSocketIdAsHexString()}&_storeId={store._id}" + norveRio.wCommon.arrayConcatenate(disks, null, (i) => $"&diskKey={disks[0].key}&diskMemo={Uri.EscapeDataString(disks[0].memo ?? "")}"),
                     requestTimeout = 10000,
                 });
                 if (c.responseStatusCode != HttpStatusCode.OK)

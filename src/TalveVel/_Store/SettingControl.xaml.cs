@@ -600,8 +600,8 @@ namespace TalveVel._Store
             if (autoRestartTimeStr.Length > 0)
             {
                 if ((autoRestartTimeStr.Length != 5) || (autoRestartTimeStr[2] != ':') ||
-                    (int.TryParse(autoRestartTimeStr.Substring(0, 2), out autoRestartTimeHour) == false) || ((autoRestartTimeHour < 0) || (autoRestartTimeHour > 24)) ||
-                    (int.TryParse(autoRestartTimeStr.Substring(3, 2), out autoRestartTime) == false) || ((autoRestartTime < 0) || (autoRestartTime > 60)))
+                    (int.TryParse(autoRestartTimeStr.Substring(0, 2), out autoRestartTimeHour) == false) || ((autoRestartTimeHour < 0) || (autoRestartTimeHour > 23)) ||
+                    (int.TryParse(autoRestartTimeStr.Substring(3, 2), out autoRestartTime) == false) || ((autoRestartTime < 0) || (autoRestartTime > 59)))
                 {
                     wMessageBox.show(this, "서버 자동 재실행 시각은 00:00 형태여야 합니다.",
                         "서버 자동 재실행 시각 확인", MessageBoxButton.OK, MessageBoxImage.Information);
