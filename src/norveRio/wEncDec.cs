@@ -61,7 +61,7 @@ namespace norveRio {
 				if (enResult == null) {
 					return null;
 				}
-				return bytesToHexString(enResult, 0, enResult.Length);
+				return wCommon.bytesToHexString(enResult, 0, enResult.Length);
 			} catch {
 				return null;
 			}
@@ -138,7 +138,7 @@ namespace norveRio {
 				return null;
 			}
 			try {
-				var bytes = hexStringToBytes(hexStr);
+				var bytes = wCommon.hexStringToBytes(hexStr);
 				var pwStrip = new Rfc2898DeriveBytes(password, this.salt, 1024);
 				var enBytes = decrypt(bytes, pwStrip.GetBytes(32), pwStrip.GetBytes(16));
 				if (enBytes == null) {
@@ -190,39 +190,6 @@ namespace norveRio {
 					stream.CopyTo(memStream);
 					return this.decompressAndDecryptUTF8(memStream.ToArray(), password);
 				}
-			} catch {
-				return null;
-			}
-		}
-
-		private static string bytesToHexString(byte[] bytes, int offset = 0, int length = -1) {
-			if (bytes == null) {
-				return "";
-			}
-			if (length == -1) {
-				length = bytes.Length;
-			}
-			var chars = new char[length * 2];
-			for (int a = 0; a < length; a++) {
-				chars[a * 2] = "0123456789ABCDEF"[bytes[offset + a] >> 4];
-				chars[a * 2 + 1] = "0123456789ABCDEF"[bytes[offset + a] & 0x0F];
-			}
-			return new string(chars);
-		}
-
-		private static byte[] hexStringToBytes(string str) {
-			if (str == null) {
-				return null;
-			}
-			try {
-				if (str.Length % 2 == 1) {
-					str = "0" + str;
-				}
-				var bytes = new byte[str.Length / 2];
-				for (int a = 0; a < bytes.Length; a++) {
-					bytes[a] = Convert.ToByte(str.Substring(a * 2, 2), 16);
-				}
-				return bytes;
 			} catch {
 				return null;
 			}
