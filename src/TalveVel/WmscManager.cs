@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.Text;
-using System.Windows;
 using norveRio;
 using ObvaZa;
 
@@ -462,8 +460,8 @@ namespace TalveVel
 
         #region Relay
         /// <summary>
-        /// Listens on a free port of 127.0.0.1 and carries each accepted connection over the link
-        /// to the port of the target socket. Returns the local port.
+        /// Listens on a free port of 127.0.0.1 for the viewer's connection and carries it over the
+        /// link to the port of the target socket. Returns the local port.
         /// </summary>
         public int startRelay(string groupId, wWmscId socketId, ushort port)
         {
@@ -475,30 +473,31 @@ namespace TalveVel
 
         private async void acceptRelay(TcpListener listener, string groupId, wWmscId socketId, ushort port)
         {
-            while (!isStopped)
+            Socket socket;
+            try
             {
-                Socket socket;
-                try
-                {
-                    socket = await listener.AcceptSocketAsync();
-                }
-                catch
-                {
-                    return;
-                }
-                int relayId;
-                lock (relays)
-                {
-                    relayId = ++relayIdLast;
-                    relays[relayId] = socket;
-                }
-                send(PacketCommon.Id.RelayOpen, groupId, new[] { socketId }, m =>
-                {
-                    m.relayId = relayId;
-                    m.numbers = new List<long> { port };
-                });
-                pumpRelay(relayId, socket);
+                socket = await listener.AcceptSocketAsync();
             }
+            catch
+            {
+                return;
+            }
+            finally
+            {
+                listener.Stop();
+            }
+            int relayId;
+            lock (relays)
+            {
+                relayId = ++relayIdLast;
+                relays[relayId] = socket;
+            }
+            send(PacketCommon.Id.RelayOpen, groupId, new[] { socketId }, m =>
+            {
+                m.relayId = relayId;
+                m.numbers = new List<long> { port };
+            });
+            pumpRelay(relayId, socket);
         }
 
         private async void pumpRelay(int relayId, Socket socket)
