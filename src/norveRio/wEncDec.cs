@@ -72,14 +72,8 @@ namespace norveRio {
 				return null;
 			}
 			try {
-				using (var memStream = new MemoryStream()) {
-					using (var gzStream = new GZipStream(memStream, CompressionMode.Compress)) {
-						gzStream.Write(bytes, 0, bytes.Length);
-						gzStream.Flush();
-					}
-					var enResult = this.encrypt(memStream.ToArray(), password);
-					return enResult;
-				}
+				var enResult = this.encrypt(wCommon.compressGZip(bytes), password);
+				return enResult;
 			} catch {
 				return null;
 			}
