@@ -120,7 +120,10 @@ namespace CentralService
             switch (id)
             {
                 case PacketCommon.Id.StatusRequest:
-                    foreach (var i in message["groupIds"]?.AsArray() ?? new JsonArray()) status(link, (string)i);
+                    // The figures of this machine are taken once per request, so that every group gets
+                    // the CPU use since the last request.
+                    var figures = machine();
+                    foreach (var i in message["groupIds"]?.AsArray() ?? new JsonArray()) status(link, (string)i, figures);
                     return;
                 case PacketCommon.Id.ProcessListRequest:
                     link.send(PacketCommon.Id.ProcessListResponse, answer(("processes", processes())));
@@ -182,12 +185,12 @@ namespace CentralService
         /// Every server of the group online with this machine's figures, and every client online
         /// from its server and from its agent.
         /// </summary>
-        private void status(Link link, string groupId)
+        private void status(Link link, string groupId, (double, long, long) figures)
         {
             JsonObject store;
             lock (state) store = state.store(groupId)?.DeepClone().AsObject();
             if (store == null || (long)store["deletedDate"] != 0) return;
-            var (cpuUsage, totalKb, freeKb) = machine();
+            var (cpuUsage, totalKb, freeKb) = figures;
             var disk = driveOf(state.file);
             var os = RuntimeInformation.OSDescription;
             var cpuInfos = new JsonArray(new JsonObject { ["name"] = RuntimeInformation.ProcessArchitecture + " x" + Environment.ProcessorCount, ["usage"] = cpuUsage, ["temperature"] = 0 });
