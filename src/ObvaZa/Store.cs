@@ -208,7 +208,8 @@ namespace ObvaZa
                     i.store = store;
                     i.live = Client.Live.get(store._id, i.number);
                     i._primaryServerIdStr = i._primaryServerId;
-                    foreach (var j in i.diskSettings ?? new List<DiskSetting>()) j.store = store;
+                    i.diskSettings = i.diskSettings ?? new List<DiskSetting>();
+                    foreach (var j in i.diskSettings) j.store = store;
                 }
             }
             map = stores.ToDictionary(i => i._id);

@@ -41,7 +41,7 @@ namespace TalveVel
             base.OnStartup(e);
             if (e.Args.Length == 0)
             {
-                MessageBox.Show("TalveVel.exe <domains> [store name]", "TalveVel");
+                wMessageBox.show(null, "사용법: TalveVel.exe <도메인> [매장 이름]", "TalveVel", MessageBoxButton.OK, MessageBoxImage.Information);
                 Shutdown();
                 return;
             }

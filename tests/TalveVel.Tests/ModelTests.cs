@@ -63,6 +63,23 @@ namespace TalveVel.Tests
         }
 
         [Fact]
+        public void ReloadedStoreFindsDisksByKeyAndGivesClientsDiskSettings()
+        {
+            var edited = new Disk { key = 5, type = Disk.Type.Logical };
+            var s = store("S5", "Shop", "sub");
+            s.disks = new List<Disk> { edited };
+            Store.setMap(new List<Store> { s });
+
+            var reloaded = store("S5", "Shop", "sub");
+            reloaded.disks = new List<Disk> { new Disk { key = 5, type = Disk.Type.Logical } };
+            reloaded.clients = new List<Client> { new Client { number = 1 } };
+            Store.setMap(new List<Store> { reloaded });
+
+            Assert.NotNull(reloaded.getDisk(edited.key));
+            Assert.Empty(reloaded.clients[0].diskSettings);
+        }
+
+        [Fact]
         public void SearchNeedsEveryTermAndCountsGoByManager()
         {
             setManagers();

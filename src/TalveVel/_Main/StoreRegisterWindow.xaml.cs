@@ -37,8 +37,15 @@ namespace TalveVel._Main
                 return;
             }
             var clientLicenseType = (ClientLicenseType)clientLicenseTypeComboBox.SelectedIndex;
-            int.TryParse(clientLicenseCountTextBox.Text?.Trim(), out int clientLicenseCount);
-            if (clientLicenseCount < 0 || clientLicenseCount >= 1000 || (clientLicenseType == ClientLicenseType.Long && clientLicenseCount == 0))
+            string clientLicenseCountStr = clientLicenseCountTextBox.Text?.Trim();
+            // As in the store's settings: a long licence needs a count, and 0 is a count.
+            if (clientLicenseType == ClientLicenseType.Long && string.IsNullOrEmpty(clientLicenseCountStr))
+            {
+                wMessageBox.show(this, "사용할 클라이언트 라이센스 수를 입력하세요.", "클라이언트 라이센스 수 입력", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            int.TryParse(clientLicenseCountStr, out int clientLicenseCount);
+            if (clientLicenseCount < 0 || clientLicenseCount >= 1000)
             {
                 wMessageBox.show(this, "사용 가능한 클라이언트 수는 0 이상 1000 미만이어야 합니다.", "사용 가능한 클라이언트 수 확인", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;

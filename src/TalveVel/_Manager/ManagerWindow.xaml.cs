@@ -314,6 +314,13 @@ namespace TalveVel._Manager
 
             wMessageBox.show(this, typeToString + "을 성공하였습니다.", typeToString + " 성공", MessageBoxButton.OK, MessageBoxImage.Information);
 
+            // One's own new password is what the confirmations and the next sign-in compare with.
+            if ((type == Type.ModifyMe) && (pw1Str.Length > 0))
+            {
+                App.setting.pw = pw1Str;
+                App.setting.save();
+            }
+
             // Setting DialogResult closes the dialog and returns true to the caller only on a 200
             // reply.
             DialogResult = true;

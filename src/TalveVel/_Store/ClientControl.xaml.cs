@@ -62,28 +62,46 @@ namespace TalveVel._Store
 
 		private void clientListViewContextMenu_Opened(object sender, RoutedEventArgs e)
 		{
-			var count = clientListView.SelectedItems.Count;
-			foreach (var item in (sender as ContextMenu).Items.OfType<MenuItem>())
-			{
-				switch ((string)item.Header)
-				{
-					case "추가":
-					case "클라이언트 수집":
-					case "사양":
-					case "컬럼":
-						item.IsEnabled = true;
-						break;
-					case "커널 디버그":
-					case "디스크 볼륨":
-					case "덤프 파일":
-					case "프로세스 목록":
-						item.IsEnabled = count == 1;
-						break;
-					default:
-						item.IsEnabled = count > 0;
-						break;
-				}
-			}
+			// Items are read by position, as in the other context menus, so this order must match
+			// the menu in the XAML; the bare increments skip the separators.
+			int idx = 0;
+			ContextMenu cm = (ContextMenu)sender;
+			MenuItem clientListViewContextMenuAdd = cm.Items[idx++] as MenuItem;
+			MenuItem clientListViewContextMenuModify = cm.Items[idx++] as MenuItem;
+			idx++;
+			MenuItem clientListViewContextMenuKernelDebug = cm.Items[idx++] as MenuItem;
+			MenuItem clientListViewContextMenuWriteback = cm.Items[idx++] as MenuItem;
+			MenuItem clientListViewContextMenuPersonal = cm.Items[idx++] as MenuItem;
+			MenuItem clientListViewContextMenuPowerOff = cm.Items[idx++] as MenuItem;
+			MenuItem clientListViewContextMenuReboot = cm.Items[idx++] as MenuItem;
+			idx++;
+			MenuItem clientListViewContextMenuCollectClients = cm.Items[idx++] as MenuItem;
+			MenuItem clientListViewContextMenuCommand = cm.Items[idx++] as MenuItem;
+			MenuItem clientListViewContextMenuClientSpec = cm.Items[idx++] as MenuItem;
+			idx++;
+			MenuItem clientListViewContextMenuDiskVolumeList = cm.Items[idx++] as MenuItem;
+			MenuItem clientListViewContextMenuDumpFiles = cm.Items[idx++] as MenuItem;
+			MenuItem clientListViewContextMenuProcessList = cm.Items[idx++] as MenuItem;
+			idx++;
+			MenuItem clientListViewContextMenuColumn = cm.Items[idx++] as MenuItem;
+
+			var clients = selectedClients;
+			clientListViewContextMenuAdd.IsEnabled = true;
+			clientListViewContextMenuModify.IsEnabled = clients.Count > 0;
+			clientListViewContextMenuKernelDebug.IsEnabled = clients.Count == 1;
+			clientListViewContextMenuWriteback.IsEnabled = clients.Count > 0;
+			clientListViewContextMenuPersonal.IsEnabled = clients.Count > 0;
+			clientListViewContextMenuPowerOff.IsEnabled = clients.Count > 0;
+			clientListViewContextMenuReboot.IsEnabled = clients.Count > 0;
+			clientListViewContextMenuCollectClients.IsEnabled = true;
+			clientListViewContextMenuCommand.IsEnabled = clients.Count > 0;
+			clientListViewContextMenuClientSpec.IsEnabled = true;
+			// These windows talk to the client's own socket, which a client without a MAC has not.
+			var hasSocket = clients.Count == 1 && clients[0].socketId != null;
+			clientListViewContextMenuDiskVolumeList.IsEnabled = hasSocket;
+			clientListViewContextMenuDumpFiles.IsEnabled = hasSocket;
+			clientListViewContextMenuProcessList.IsEnabled = hasSocket;
+			clientListViewContextMenuColumn.IsEnabled = true;
 		}
 
 		/// <summary>
@@ -123,17 +141,18 @@ namespace TalveVel._Store
 		private void clientListViewContextMenuKernelDebug_Click(object sender, RoutedEventArgs e) =>
 			showDialog(new KernelDebugWindow() { client = selectedClients[0], store = store });
 
+		// These four reload and refresh the store themselves where they change a setting.
 		private void clientListViewContextMenuWriteback_Click(object sender, RoutedEventArgs e) =>
-			showDialog(new WritebackWindow() { clientControl = this, clients = selectedClients, store = store });
+			new WritebackWindow() { clientControl = this, clients = selectedClients, store = store, Owner = Window.GetWindow(this) }.ShowDialog();
 
 		private void clientListViewContextMenuPersonal_Click(object sender, RoutedEventArgs e) =>
-			showDialog(new PersonalWindow() { clientControl = this, clients = selectedClients, store = store });
+			new PersonalWindow() { clientControl = this, clients = selectedClients, store = store, Owner = Window.GetWindow(this) }.ShowDialog();
 
 		private void clientListViewContextMenuPowerOff_Click(object sender, RoutedEventArgs e) =>
-			showDialog(new ClientPowerOffWindow() { clients = selectedClients, store = store });
+			new ClientPowerOffWindow() { clients = selectedClients, store = store, Owner = Window.GetWindow(this) }.ShowDialog();
 
 		private void clientListViewContextMenuReboot_Click(object sender, RoutedEventArgs e) =>
-			showDialog(new ClientRebootWindow() { clients = selectedClients, store = store });
+			new ClientRebootWindow() { clients = selectedClients, store = store, Owner = Window.GetWindow(this) }.ShowDialog();
 
 		/// <summary>
 		/// The collected clients are registered as new clients of the store.

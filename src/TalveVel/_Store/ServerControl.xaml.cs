@@ -563,7 +563,7 @@ namespace TalveVel._Store
 
             Disk disk = diskListView.SelectedItem as Disk;
             if (disk == null) return;
-            if (store.disks.IndexOf(disk) == -1) return;
+            if (store.getDisk(disk.key) == null) return;
 
             ServerSelectWindow f2 = new ServerSelectWindow();
             f2.Owner = Window.GetWindow(this);

@@ -72,6 +72,7 @@ namespace TalveVel._Store
 			foreach (var server in store.servers ?? new List<Server>())
 				server._id = server._id.ToUpperInvariant();
 			Store.setMap(Store.getListAsObservable(null).ToList());
+			TalveVel._Main.MainWindow.mainWindow.serverControl.updateServerList();
 
 			Title = store.name + " - 매장";
 			DataContext = null;
