@@ -40,6 +40,7 @@ namespace TalveVel
             [DataMember(EmitDefaultValue = false)] public List<Client> clients;
             [DataMember(EmitDefaultValue = false)] public List<wDiskInfo.PhysicalDrive> physicalDrives;
             [DataMember(EmitDefaultValue = false)] public Dictionary<string, long[]> volumes;
+            [DataMember(EmitDefaultValue = false)] public Dictionary<string, ClientSpec> clientSpecs;
             [DataMember(EmitDefaultValue = false)] public int relayId;
             [DataMember(EmitDefaultValue = false)] public byte[] data;
 
@@ -48,7 +49,8 @@ namespace TalveVel
 
         /// <summary>
         /// One server or client in a StatusResponse. Servers report their figures; clients are
-        /// reported by the server they boot from (fromModule) or by their own agent.
+        /// reported by the server they boot from (fromModule) or by their own agent. Sizes are
+        /// [first, second] by disk key or drive letter, as Server.Live keeps them.
         /// </summary>
         public class Status
         {
@@ -78,6 +80,32 @@ namespace TalveVel
             public ulong writebackDiskTotalSize;
             public string hostName;
             public long? tickCount64;
+            public List<DiskPerfData> diskPerfDatas;
+            public DiskSpeed[] diskSpeeds;
+            public Dictionary<string, long[]> diskSizes;
+            public Dictionary<string, long[]> volumeSizes;
+            public SortedDictionary<string, string> syncMessageMap;
+            public string vhdCompactMessage;
+            public string vhdMergeMessage;
+            public string diskErrorMessage;
+            public int diskReadSpeed;
+            public int diskWriteSpeed;
+            public long diskReadBytes;
+            public long diskWriteBytes;
+            public long ramWritebackSizeUsed;
+            public ulong writebackSize;
+            public int? pxeElapsed;
+            public long pxeReadBytes;
+            public long pxeWriteBytes;
+            public ushort systemArchitecture;
+            public string baseboard;
+            public Gpu[] gpus;
+            public Nic[] nics;
+            public bool? isEfi;
+            public bool? isSsdBoot;
+            public string topProcessName;
+            public string topWindowName;
+            public List<wDisplay.Monitor> displayMonitors;
         }
         #endregion Message
 
@@ -139,7 +167,8 @@ namespace TalveVel
                 if (isStopped || link != null || domains == null || domains.Length == 0) return;
                 link = new Link { manager = this };
             }
-            link.beginConnect(domains[domainIndex], port);
+            // A domain may carry the HTTP port ("127.0.0.1:8080"): the link takes the host part.
+            link.beginConnect(domains[domainIndex].Split(':')[0], port);
         }
 
         private void onLinkClosed(Link closed)
@@ -248,6 +277,7 @@ namespace TalveVel
         public void sendLogListRequest(string groupId, wWmscId socketId) => send(PacketCommon.Id.LogListRequest, groupId, new[] { socketId });
         public void sendLogContentRequest(string groupId, wWmscId socketId, string fileName) => send(PacketCommon.Id.LogContentRequest, groupId, new[] { socketId }, m => m.args = args("fileName", fileName));
         public void sendLogDeleteRequest(string groupId, wWmscId socketId, string[] fileNames) => send(PacketCommon.Id.LogDeleteRequest, groupId, new[] { socketId }, m => m.names = fileNames.ToList());
+        public void sendClientSpecRequest(string groupId) => send(PacketCommon.Id.ClientSpecRequest, groupId, null);
         #endregion Requests
 
         #region Answers
@@ -265,6 +295,9 @@ namespace TalveVel
                     return;
                 case PacketCommon.Id.StatusResponse:
                     onStatus(message, wCommon.getTimerMs());
+                    return;
+                case PacketCommon.Id.ClientSpecResponse:
+                    onClientSpecs(message);
                     return;
                 case PacketCommon.Id.RelayData:
                     onRelayData(message);
@@ -311,6 +344,15 @@ namespace TalveVel
                 live.dumpFileCount = status.dumpFileCount;
                 live.writebackDiskFreeSize = status.writebackDiskFreeSize;
                 live.writebackDiskTotalSize = status.writebackDiskTotalSize;
+                live.diskPerfDatas = status.diskPerfDatas;
+                live.diskSpeeds = status.diskSpeeds;
+                foreach (var i in status.diskSpeeds ?? new DiskSpeed[0]) i._storeId = store._id;
+                live.diskSizeMap = sizeMap(status.diskSizes, long.Parse);
+                live.volumeSizeMap = sizeMap(status.volumeSizes, i => i[0]);
+                live.syncMessageMap = status.syncMessageMap;
+                live.vhdCompactMessage = status.vhdCompactMessage;
+                live.vhdMergeMessage = status.vhdMergeMessage;
+                live.diskErrorMessage = status.diskErrorMessage;
                 live.clientOnlineCountFromModule = clientStatuses.Count(i => i.fromModule && i.connectedServerId == server._id);
                 live.clientOnlineCountFromWmsc = clientStatuses.Count(i => !i.fromModule && i.connectedServerId == server._id);
                 live.clientOnlineCount = live.clientOnlineCountFromModule;
@@ -323,6 +365,16 @@ namespace TalveVel
                     live.isOnlineFromModule = true;
                     live.lastOnlineTimeFromModule = timer;
                     live._connectedServerIdFromModule = status.connectedServerId;
+                    live.diskReadSpeed = status.diskReadSpeed;
+                    live.diskWriteSpeed = status.diskWriteSpeed;
+                    live.diskReadBytes = status.diskReadBytes;
+                    live.diskWriteBytes = status.diskWriteBytes;
+                    live.ramWritebackSizeUsed = status.ramWritebackSizeUsed;
+                    live.writebackSize = status.writebackSize;
+                    live.pxeElapsed = status.pxeElapsed;
+                    live.pxeReadBytes = status.pxeReadBytes;
+                    live.pxeWriteBytes = status.pxeWriteBytes;
+                    live.systemArchitecture = status.systemArchitecture;
                 }
                 else
                 {
@@ -340,6 +392,15 @@ namespace TalveVel
                     live.rdpPort = status.rdpPort;
                     live.vncPort = status.vncPort;
                     live.vncPassword = status.vncPassword;
+                    live.diskPerfDatas = status.diskPerfDatas;
+                    live.baseboard = status.baseboard;
+                    live.gpus = status.gpus;
+                    live.nics = status.nics;
+                    live.isEfi = status.isEfi;
+                    live.isSsdBoot = status.isSsdBoot;
+                    live.topProcessName = status.topProcessName;
+                    live.topWindowName = status.topWindowName;
+                    live.displayMonitors = status.displayMonitors;
                 }
                 lock (onlineClientNumbers)
                 {
@@ -396,6 +457,35 @@ namespace TalveVel
                 Store.getById(i.Key)?.clients?.Find(j => j.number == i.Value)?.changedAll();
         }
 
+        /// <summary>
+        /// Fills the hardware texts of each client in a ClientSpecResponse, by client number, and
+        /// refreshes its row.
+        /// </summary>
+        private void onClientSpecs(Message message)
+        {
+            var store = Store.getById(message.groupId);
+            if (store == null || message.clientSpecs == null) return;
+            foreach (var spec in message.clientSpecs)
+            {
+                if (!int.TryParse(spec.Key, out var number)) continue;
+                var live = Client.Live.get(store._id, number);
+                live.baseboard = spec.Value.baseboard;
+                live.cpuStrOld = spec.Value.cpuStrOnly;
+                live.memoryStrOld = spec.Value.memoryStrOnly;
+                live.gpuStrOld = spec.Value.gpuStrOnly;
+                live.nicStrOld = spec.Value.nicStrOnly;
+                live.physicalDrivesStr = spec.Value.physicalDrivesStr;
+                store.clients?.Find(i => i.number == number)?.changedAll();
+            }
+        }
+
+        private static SortedDictionary<TKey, Tuple<long, long>> sizeMap<TKey>(Dictionary<string, long[]> sizes, Func<string, TKey> key)
+        {
+            var map = new SortedDictionary<TKey, Tuple<long, long>>();
+            foreach (var i in sizes ?? new Dictionary<string, long[]>()) map[key(i.Key)] = Tuple.Create(i.Value[0], i.Value[1]);
+            return map;
+        }
+
         private static IPEndPoint parseIpEndPoint(string str)
         {
             var index = str?.LastIndexOf(':') ?? -1;
@@ -438,9 +528,7 @@ namespace TalveVel
                     (live.getWindow($"ProcessListWindow_{message.socketId}") as _Store.ProcessListWindow)?.setProcessListView(message.processes ?? new List<ProcessInfo>());
                     break;
                 case PacketCommon.Id.DiskVolumeListResponse:
-                    var volumes = new SortedDictionary<char, Tuple<long, long>>();
-                    foreach (var i in message.volumes ?? new Dictionary<string, long[]>()) volumes[i.Key[0]] = Tuple.Create(i.Value[0], i.Value[1]);
-                    (live.getWindow($"DiskVolumeListWindow_{message.socketId}") as _Store.DiskVolumeListWindow)?.setListView(message.physicalDrives ?? new List<wDiskInfo.PhysicalDrive>(), volumes);
+                    (live.getWindow($"DiskVolumeListWindow_{message.socketId}") as _Store.DiskVolumeListWindow)?.setListView(message.physicalDrives ?? new List<wDiskInfo.PhysicalDrive>(), sizeMap(message.volumes, i => i[0]));
                     break;
                 case PacketCommon.Id.DumpListResponse:
                     (live.getWindow($"DumpWindow_{message.socketId}") as _Store.DumpWindow)?.setDumpListBox(message.files ?? new List<LogFileInfo>());

@@ -33,6 +33,30 @@ namespace CentralService
             }
         }
 
+        /// <summary>
+        /// The servers' own HTTP port (PacketCommon.portNumberForServerHttp) on 127.0.0.1: GET
+        /// /Dump/{file} gives a file of the dumps folder.
+        /// </summary>
+        public static async Task serveDumps(State state)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{ObvaZa.PacketCommon.portNumberForServerHttp}/Dump/");
+            listener.Start();
+            while (true)
+            {
+                var context = await listener.GetContextAsync();
+                var path = Path.Combine(state.dumpsFolder, Path.GetFileName(Uri.UnescapeDataString(context.Request.Url.AbsolutePath)));
+                if (context.Request.HttpMethod == "GET" && File.Exists(path))
+                {
+                    context.Response.ContentType = "application/octet-stream";
+                    var bytes = File.ReadAllBytes(path);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                }
+                else context.Response.StatusCode = (int)HttpStatusCode.NotFound;
+                context.Response.Close();
+            }
+        }
+
         private class Request
         {
             public string path;

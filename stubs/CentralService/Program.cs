@@ -28,8 +28,8 @@ namespace CentralService
         {
             var state = new State(args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "CentralServiceData"));
             var httpPort = args.Length > 1 ? int.Parse(args[1]) : 80;
-            Console.WriteLine($"CentralService: data {state.file}, HTTP 127.0.0.1:{httpPort}, wmsc 127.0.0.1:{ObvaZa.PacketCommon.portNumberForWeb}");
-            await Task.WhenAll(new HttpService(state, httpPort).run(), new WmscService(state).run());
+            Console.WriteLine($"CentralService: data {state.file}, HTTP 127.0.0.1:{httpPort}, wmsc 127.0.0.1:{ObvaZa.PacketCommon.portNumberForWeb}, dumps 127.0.0.1:{ObvaZa.PacketCommon.portNumberForServerHttp}");
+            await Task.WhenAll(new HttpService(state, httpPort).run(), new WmscService(state).run(), HttpService.serveDumps(state));
         }
     }
 

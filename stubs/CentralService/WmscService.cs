@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -24,6 +25,9 @@ namespace CentralService
         private readonly Dictionary<int, double> lastCpuTimes = new Dictionary<int, double>();
         private DateTime lastCpuTime = DateTime.UtcNow;
         private long[] lastStat;
+        private DateTime lastDiskTime;
+        private Dictionary<string, long[]> lastDiskStats = new Dictionary<string, long[]>();
+        private Figures lastFigures = new Figures();
 
         public WmscService(State state)
         {
@@ -122,7 +126,7 @@ namespace CentralService
                 case PacketCommon.Id.StatusRequest:
                     // The figures of this machine are taken once per request, so that every group gets
                     // the CPU use since the last request.
-                    var figures = machine();
+                    var figures = lastFigures = machine();
                     foreach (var i in message["groupIds"]?.AsArray() ?? new JsonArray()) status(link, (string)i, figures);
                     return;
                 case PacketCommon.Id.ProcessListRequest:
@@ -138,11 +142,14 @@ namespace CentralService
                     link.send(PacketCommon.Id.DirectoryListResponse, answer(("args", args("windowName", "directory", "pattern")), ("dirFiles", directory(arg(message, "directory"), arg(message, "pattern")))));
                     return;
                 case PacketCommon.Id.DiskVolumeListRequest:
-                    link.send(PacketCommon.Id.DiskVolumeListResponse, answer(("physicalDrives", new JsonArray()), ("volumes", new JsonObject(drives().Select(i => new KeyValuePair<string, JsonNode>(i.Key.ToString(), new JsonArray(i.Value.AvailableFreeSpace, i.Value.TotalSize)))))));
+                    link.send(PacketCommon.Id.DiskVolumeListResponse, answer(("physicalDrives", new JsonArray()), ("volumes", volumes())));
                     return;
                 case PacketCommon.Id.CollectClientsRequest:
-                    // No client PC boots from this machine, so none is waiting to be registered.
-                    link.send(PacketCommon.Id.CollectClientsResponse, answer(("clients", new JsonArray())));
+                    // The PCs found are this machine's own network adapters.
+                    link.send(PacketCommon.Id.CollectClientsResponse, answer(("clients", adapterClients())));
+                    return;
+                case PacketCommon.Id.ClientSpecRequest:
+                    link.send(PacketCommon.Id.ClientSpecResponse, answer(("clientSpecs", clientSpecs(groupId))));
                     return;
                 case PacketCommon.Id.DumpListRequest:
                     link.send(PacketCommon.Id.DumpListResponse, answer(("files", files(state.dumpsFolder))));
@@ -185,15 +192,24 @@ namespace CentralService
         /// Every server of the group online with this machine's figures, and every client online
         /// from its server and from its agent.
         /// </summary>
-        private void status(Link link, string groupId, (double, long, long) figures)
+        private void status(Link link, string groupId, Figures figures)
         {
             JsonObject store;
             lock (state) store = state.store(groupId)?.DeepClone().AsObject();
             if (store == null || (long)store["deletedDate"] != 0) return;
-            var (cpuUsage, totalKb, freeKb) = figures;
+            var (cpuUsage, totalKb, freeKb) = (figures.cpuUsage, figures.totalKb, figures.freeKb);
             var disk = driveOf(state.file);
             var os = RuntimeInformation.OSDescription;
-            var cpuInfos = new JsonArray(new JsonObject { ["name"] = RuntimeInformation.ProcessArchitecture + " x" + Environment.ProcessorCount, ["usage"] = cpuUsage, ["temperature"] = 0 });
+            var cpuInfos = new JsonArray(new JsonObject { ["name"] = cpuName(), ["usage"] = cpuUsage, ["temperature"] = 0 });
+            var nics = this.nics();
+            var diskPerfDatas = new JsonArray(drives().Select(i => (JsonNode)new JsonObject
+            {
+                ["drive"] = i.Key.ToString(),
+                ["idleTimes"] = new JsonArray(figures.idleTimes.Select(j => (JsonNode)j).ToArray()),
+                ["currentDiskQueueLengths"] = new JsonArray(figures.queueLengths.Select(j => (JsonNode)j).ToArray()),
+                ["availableFreeSpace"] = i.Value.AvailableFreeSpace,
+                ["totalSize"] = i.Value.TotalSize,
+            }).ToArray());
             var statuses = new JsonArray();
             var servers = store["servers"]?.AsArray().OfType<JsonObject>().ToList() ?? new List<JsonObject>();
             foreach (var server in servers)
@@ -209,7 +225,8 @@ namespace CentralService
                     ["memoryStr"] = $"{(totalKb - freeKb) / 1048576.0:0.0} / {totalKb / 1048576.0:0.0} GB",
                     ["totalVisibleMemory"] = totalKb,
                     ["freePhysicalMemory"] = freeKb,
-                    ["nicStr"] = "loopback",
+                    ["nicStr"] = string.Join(", ", nics.Select(i => i.description + i.speedStr)),
+                    ["nicHasLowSpeed"] = nics.Any(i => i.speed > 0 && i.speed <= 100 * 1000 * 1000),
                     ["versionApp"] = "stand-in",
                     ["windowsVersion"] = os,
                     ["rdpPort"] = 3389,
@@ -217,13 +234,24 @@ namespace CentralService
                     ["dumpFileCount"] = Directory.GetFiles(state.dumpsFolder).Length,
                     ["writebackDiskFreeSize"] = disk?.AvailableFreeSpace ?? 0,
                     ["writebackDiskTotalSize"] = disk?.TotalSize ?? 0,
+                    ["diskPerfDatas"] = diskPerfDatas.DeepClone(),
+                    ["volumeSizes"] = volumes(),
                 });
             }
             foreach (var client in store["clients"]?.AsArray().OfType<JsonObject>() ?? new JsonObject[0])
             {
                 var number = (int)client["number"];
                 var serverId = ((string)client["_primaryServerId"] ?? (string)servers.FirstOrDefault()?["_id"])?.ToUpperInvariant();
-                if (serverId != null) statuses.Add(new JsonObject { ["number"] = number, ["fromModule"] = true, ["connectedServerId"] = serverId });
+                if (serverId != null) statuses.Add(new JsonObject
+                {
+                    ["number"] = number,
+                    ["fromModule"] = true,
+                    ["connectedServerId"] = serverId,
+                    ["diskReadSpeed"] = figures.readSpeed,
+                    ["diskWriteSpeed"] = figures.writeSpeed,
+                    ["diskReadBytes"] = figures.readBytes,
+                    ["diskWriteBytes"] = figures.writeBytes,
+                });
                 statuses.Add(new JsonObject
                 {
                     ["number"] = number,
@@ -237,18 +265,41 @@ namespace CentralService
                     ["totalVisibleMemory"] = totalKb,
                     ["freePhysicalMemory"] = freeKb,
                     ["tickCount64"] = Environment.TickCount64,
+                    ["diskPerfDatas"] = diskPerfDatas.DeepClone(),
+                    ["baseboard"] = baseboard(),
+                    ["nics"] = new JsonArray(nics.Select(i => (JsonNode)new JsonObject { ["description"] = i.description, ["physicalAddress"] = i.physicalAddress, ["speed"] = i.speed }).ToArray()),
+                    // Every client boots from its server, never from an SSD of its own.
+                    ["isSsdBoot"] = false,
+                    ["isEfi"] = OperatingSystem.IsLinux() ? Directory.Exists("/sys/firmware/efi") : null,
                 });
             }
             link.send(PacketCommon.Id.StatusResponse, new JsonObject { ["groupId"] = (string)store["_id"], ["statuses"] = statuses });
         }
 
         /// <summary>
-        /// CPU use in percent since the last call, and memory in KB, from /proc where there is one.
+        /// This machine's figures at one StatusRequest.
         /// </summary>
-        private (double, long, long) machine()
+        private class Figures
         {
-            double usage = 0;
-            long totalKb = 0, freeKb = 0;
+            public double cpuUsage;
+            public long totalKb;
+            public long freeKb;
+            public long readBytes;
+            public long writeBytes;
+            public int readSpeed;
+            public int writeSpeed;
+            public List<int> idleTimes = new List<int>();
+            public List<int> queueLengths = new List<int>();
+        }
+
+        /// <summary>
+        /// CPU use in percent since the last call, memory in KB, and per disk the bytes read and
+        /// written, their speed, the idle time in percent and the queue length since the last call,
+        /// from /proc where there is one.
+        /// </summary>
+        private Figures machine()
+        {
+            var figures = new Figures();
             try
             {
                 var stat = File.ReadLines("/proc/stat").First().Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(long.Parse).ToArray();
@@ -256,20 +307,162 @@ namespace CentralService
                 {
                     var total = stat.Sum() - lastStat.Sum();
                     var idle = stat[3] - lastStat[3];
-                    usage = total > 0 ? 100.0 * (total - idle) / total : 0;
+                    figures.cpuUsage = total > 0 ? 100.0 * (total - idle) / total : 0;
                 }
                 lastStat = stat;
                 var memInfo = File.ReadLines("/proc/meminfo").Select(i => i.Split(':')).ToDictionary(i => i[0], i => long.Parse(i[1].Trim().Split(' ')[0]));
-                totalKb = memInfo["MemTotal"];
-                freeKb = memInfo.TryGetValue("MemAvailable", out var available) ? available : memInfo["MemFree"];
+                figures.totalKb = memInfo["MemTotal"];
+                figures.freeKb = memInfo.TryGetValue("MemAvailable", out var available) ? available : memInfo["MemFree"];
+                diskFigures(figures);
             }
             catch
             {
-                totalKb = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024;
+                figures.totalKb = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1024;
             }
-            return (usage, totalKb, freeKb);
+            return figures;
+        }
+
+        /// <summary>
+        /// The disks of /sys/block with a device behind them, from /proc/diskstats: sectors of 512
+        /// bytes read (5) and written (9), I/Os in progress (11) and milliseconds busy (12).
+        /// </summary>
+        private void diskFigures(Figures figures)
+        {
+            var now = DateTime.UtcNow;
+            var elapsedMs = (now - lastDiskTime).TotalMilliseconds;
+            lastDiskTime = now;
+            var stats = new Dictionary<string, long[]>();
+            foreach (var line in File.ReadLines("/proc/diskstats"))
+            {
+                var fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (!Directory.Exists($"/sys/block/{fields[2]}/device")) continue;
+                var stat = stats[fields[2]] = fields.Skip(3).Select(long.Parse).ToArray();
+                figures.readBytes += stat[2] * 512;
+                figures.writeBytes += stat[6] * 512;
+                figures.queueLengths.Add((int)stat[8]);
+                if (lastDiskStats.TryGetValue(fields[2], out var last))
+                {
+                    figures.readSpeed += (int)((stat[2] - last[2]) * 512 * 1000 / elapsedMs);
+                    figures.writeSpeed += (int)((stat[6] - last[6]) * 512 * 1000 / elapsedMs);
+                    figures.idleTimes.Add(Math.Max(0, 100 - (int)((stat[9] - last[9]) * 100 / elapsedMs)));
+                }
+                else figures.idleTimes.Add(100);
+            }
+            lastDiskStats = stats;
+        }
+
+        private static string readLine(string path) => File.Exists(path) ? File.ReadAllText(path).Trim() : null;
+
+        private static string cpuName() =>
+            (File.Exists("/proc/cpuinfo") ? File.ReadLines("/proc/cpuinfo").FirstOrDefault(i => i.StartsWith("model name"))?.Split(':', 2)[1].Trim() : null)
+            ?? RuntimeInformation.ProcessArchitecture + " x" + Environment.ProcessorCount;
+
+        /// <summary>
+        /// The board's maker and name from the firmware tables; null where they cannot be read.
+        /// </summary>
+        private static string baseboard()
+        {
+            var name = $"{readLine("/sys/class/dmi/id/board_vendor")} {readLine("/sys/class/dmi/id/board_name")}".Trim();
+            return name.Length > 0 ? name : null;
+        }
+
+        /// <summary>
+        /// The network adapters that are up and have a hardware address, with their speed in bits
+        /// per second where it is known.
+        /// </summary>
+        private List<Nic> nics() => adapters().Select(i => new Nic
+        {
+            description = i.Description,
+            physicalAddress = i.GetPhysicalAddress().ToString(),
+            speed = linkSpeed(i),
+        }).ToList();
+
+        private static IEnumerable<NetworkInterface> adapters() =>
+            NetworkInterface.GetAllNetworkInterfaces().Where(i => i.OperationalStatus == OperationalStatus.Up && i.NetworkInterfaceType != NetworkInterfaceType.Loopback && i.GetPhysicalAddress().GetAddressBytes().Length == 6);
+
+        /// <summary>
+        /// On Linux the kernel's figure in Mbit/s, where -1 (read by .NET as 4294967295) means
+        /// unknown; 0 when unknown.
+        /// </summary>
+        private static long linkSpeed(NetworkInterface adapter)
+        {
+            if (!OperatingSystem.IsLinux()) return Math.Max(0, adapter.Speed);
+            try
+            {
+                return int.TryParse(readLine($"/sys/class/net/{adapter.Name}/speed"), out var mbps) && mbps > 0 ? mbps * 1000000L : 0;
+            }
+            catch (IOException)
+            {
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Every drive as [free, total] bytes.
+        /// </summary>
+        private static JsonObject volumes() =>
+            new JsonObject(drives().Select(i => new KeyValuePair<string, JsonNode>(i.Key.ToString(), new JsonArray(i.Value.AvailableFreeSpace, i.Value.TotalSize))));
+
+        /// <summary>
+        /// The disks of /sys/block with a device behind them: model and size.
+        /// </summary>
+        private static string physicalDrivesStr()
+        {
+            if (!Directory.Exists("/sys/block")) return null;
+            var drives = Directory.GetDirectories("/sys/block").Where(i => Directory.Exists(Path.Combine(i, "device")))
+                .Select(i => $"{readLine(Path.Combine(i, "device", "model")) ?? Path.GetFileName(i)} ({wCommon.byteSizeToString(long.Parse(readLine(Path.Combine(i, "size"))) * 512)})");
+            return string.Join(", ", drives);
         }
         #endregion Status
+
+        #region Clients
+        /// <summary>
+        /// The same hardware for every client of the store, by its number.
+        /// </summary>
+        private JsonObject clientSpecs(string groupId)
+        {
+            JsonObject store;
+            lock (state) store = state.store(groupId)?.DeepClone().AsObject();
+            var nics = this.nics();
+            var totalKb = lastFigures.totalKb;
+            var specs = new JsonObject();
+            foreach (var client in store?["clients"]?.AsArray().OfType<JsonObject>() ?? new JsonObject[0])
+            {
+                specs[((int)client["number"]).ToString()] = new JsonObject
+                {
+                    ["baseboard"] = baseboard(),
+                    ["cpuStrOnly"] = cpuName(),
+                    ["memoryStrOnly"] = (totalKb / 1024.0 / 1024.0).ToString("N0"),
+                    ["nicStrOnly"] = string.Join(Environment.NewLine, nics.Select(i => i.description + i.speedStr)),
+                    ["physicalDrivesStr"] = physicalDrivesStr(),
+                };
+            }
+            return specs;
+        }
+
+        /// <summary>
+        /// This machine's adapters with an IPv4 address, as the PCs that collecting clients finds.
+        /// </summary>
+        private static JsonArray adapterClients()
+        {
+            var clients = new JsonArray();
+            foreach (var adapter in adapters())
+            {
+                var properties = adapter.GetIPProperties();
+                var address = properties.UnicastAddresses.FirstOrDefault(i => i.Address.AddressFamily == AddressFamily.InterNetwork);
+                if (address == null) continue;
+                clients.Add(new JsonObject
+                {
+                    ["mac"] = adapter.GetPhysicalAddress().ToString(),
+                    ["addressIp"] = wCommon.ipAddressToIpUInt(address.Address),
+                    ["netmaskIp"] = wCommon.ipAddressToIpUInt(address.IPv4Mask),
+                    ["gatewayIp"] = wCommon.ipAddressToIpUInt(properties.GatewayAddresses.FirstOrDefault(i => i.Address.AddressFamily == AddressFamily.InterNetwork)?.Address),
+                    ["comment"] = adapter.Description,
+                });
+            }
+            return clients;
+        }
+        #endregion Clients
 
         #region Lists
         private JsonArray processes()

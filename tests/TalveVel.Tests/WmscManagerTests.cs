@@ -90,6 +90,27 @@ namespace TalveVel.Tests
         }
 
         [Fact]
+        public void VolumeSizesAndSpecAnswersReachServerAndClient()
+        {
+            var (store, server) = setStore("W3");
+            var manager = new Recorder();
+            var message = status(server, true);
+            message.statuses[0].volumeSizes = new Dictionary<string, long[]> { ["D"] = new long[] { 30, 100 } };
+            manager.receive(packet(PacketCommon.Id.StatusResponse, message));
+            Assert.Equal(System.Tuple.Create(30L, 100L), server.getVolumeSize('D'));
+            Assert.Null(server.getVolumeSize('C'));
+
+            var specs = new Dictionary<string, ClientSpec> { ["3"] = new ClientSpec { baseboard = "B450M", cpuStrOnly = "Ryzen 5 3600 (6C)", memoryStrOnly = "16", nicStrOnly = "Realtek 2.5GbE", physicalDrivesStr = "SSD 512 GB" } };
+            manager.receive(packet(PacketCommon.Id.ClientSpecResponse, new WmscManager.Message { groupId = "W3", clientSpecs = specs }));
+            var client = store.clients[0];
+            Assert.Equal("B450M", client.baseboard);
+            Assert.Equal("Ryzen 5 3600", client.cpuStrOnly);
+            Assert.Equal("16", client.memoryStrOnly);
+            Assert.Equal("Realtek 2.5GbE", client.nicStr);
+            Assert.Equal("SSD 512 GB", client.physicalDrivesStr);
+        }
+
+        [Fact]
         public void ClientsGoOfflineWhenTheirStatusStops()
         {
             // Only the module side: taking the agent side offline clears a WPF image, which the

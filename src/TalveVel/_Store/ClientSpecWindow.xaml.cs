@@ -20,6 +20,8 @@ namespace TalveVel._Store
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             clientListView.ItemsSource = store.clients;
+            // The answer fills each client's hardware texts, which refreshes its row.
+            App.wmscManager.sendClientSpecRequest(store.groupId);
         }
 
         private void Window_Closed(object sender, EventArgs e)
