@@ -202,6 +202,9 @@ namespace CentralService
             var os = RuntimeInformation.OSDescription;
             var cpuInfos = new JsonArray(new JsonObject { ["name"] = cpuName(), ["usage"] = cpuUsage, ["temperature"] = 0 });
             var nics = this.nics();
+            var nicsJson = new JsonArray(nics.Select(i => (JsonNode)new JsonObject { ["description"] = i.description, ["physicalAddress"] = i.physicalAddress, ["speed"] = i.speed }).ToArray());
+            var board = baseboard();
+            var volumeSizes = volumes();
             var diskPerfDatas = new JsonArray(drives().Select(i => (JsonNode)new JsonObject
             {
                 ["drive"] = i.Key.ToString(),
@@ -235,7 +238,7 @@ namespace CentralService
                     ["writebackDiskFreeSize"] = disk?.AvailableFreeSpace ?? 0,
                     ["writebackDiskTotalSize"] = disk?.TotalSize ?? 0,
                     ["diskPerfDatas"] = diskPerfDatas.DeepClone(),
-                    ["volumeSizes"] = volumes(),
+                    ["volumeSizes"] = volumeSizes.DeepClone(),
                 });
             }
             foreach (var client in store["clients"]?.AsArray().OfType<JsonObject>() ?? new JsonObject[0])
@@ -266,8 +269,8 @@ namespace CentralService
                     ["freePhysicalMemory"] = freeKb,
                     ["tickCount64"] = Environment.TickCount64,
                     ["diskPerfDatas"] = diskPerfDatas.DeepClone(),
-                    ["baseboard"] = baseboard(),
-                    ["nics"] = new JsonArray(nics.Select(i => (JsonNode)new JsonObject { ["description"] = i.description, ["physicalAddress"] = i.physicalAddress, ["speed"] = i.speed }).ToArray()),
+                    ["baseboard"] = board,
+                    ["nics"] = nicsJson.DeepClone(),
                     // Every client boots from its server, never from an SSD of its own.
                     ["isSsdBoot"] = false,
                     ["isEfi"] = OperatingSystem.IsLinux() ? Directory.Exists("/sys/firmware/efi") : null,
@@ -423,20 +426,17 @@ namespace CentralService
         {
             JsonObject store;
             lock (state) store = state.store(groupId)?.DeepClone().AsObject();
-            var nics = this.nics();
-            var totalKb = lastFigures.totalKb;
+            var spec = new JsonObject
+            {
+                ["baseboard"] = baseboard(),
+                ["cpuStrOnly"] = cpuName(),
+                ["memoryStrOnly"] = (lastFigures.totalKb / 1024.0 / 1024.0).ToString("N0"),
+                ["nicStrOnly"] = string.Join(Environment.NewLine, nics().Select(i => i.description + i.speedStr)),
+                ["physicalDrivesStr"] = physicalDrivesStr(),
+            };
             var specs = new JsonObject();
             foreach (var client in store?["clients"]?.AsArray().OfType<JsonObject>() ?? new JsonObject[0])
-            {
-                specs[((int)client["number"]).ToString()] = new JsonObject
-                {
-                    ["baseboard"] = baseboard(),
-                    ["cpuStrOnly"] = cpuName(),
-                    ["memoryStrOnly"] = (totalKb / 1024.0 / 1024.0).ToString("N0"),
-                    ["nicStrOnly"] = string.Join(Environment.NewLine, nics.Select(i => i.description + i.speedStr)),
-                    ["physicalDrivesStr"] = physicalDrivesStr(),
-                };
-            }
+                specs[((int)client["number"]).ToString()] = spec.DeepClone();
             return specs;
         }
 
