@@ -142,7 +142,7 @@ namespace CentralService
                     link.send(PacketCommon.Id.DirectoryListResponse, answer(("args", args("windowName", "directory", "pattern")), ("dirFiles", directory(arg(message, "directory"), arg(message, "pattern")))));
                     return;
                 case PacketCommon.Id.DiskVolumeListRequest:
-                    link.send(PacketCommon.Id.DiskVolumeListResponse, answer(("physicalDrives", new JsonArray()), ("volumes", volumes())));
+                    link.send(PacketCommon.Id.DiskVolumeListResponse, answer(("physicalDrives", physicalDrives()), ("volumes", volumes())));
                     return;
                 case PacketCommon.Id.CollectClientsRequest:
                     // The PCs found are this machine's own network adapters.
@@ -407,14 +407,58 @@ namespace CentralService
             new JsonObject(drives().Select(i => new KeyValuePair<string, JsonNode>(i.Key.ToString(), new JsonArray(i.Value.AvailableFreeSpace, i.Value.TotalSize))));
 
         /// <summary>
-        /// The disks of /sys/block with a device behind them: model and size.
+        /// The disks of /sys/block with a device behind them, by name; none where there is no
+        /// /sys/block.
         /// </summary>
-        private static string physicalDrivesStr()
+        private static string[] disks() => Directory.Exists("/sys/block")
+            ? Directory.GetDirectories("/sys/block").Where(i => Directory.Exists(Path.Combine(i, "device"))).OrderBy(i => i, StringComparer.Ordinal).ToArray()
+            : new string[0];
+
+        private static string model(string disk) => readLine(Path.Combine(disk, "device", "model")) ?? Path.GetFileName(disk);
+
+        /// <summary>
+        /// A disk's or partition's size in bytes from its count of 512-byte sectors.
+        /// </summary>
+        private static long size(string directory) => long.Parse(readLine(Path.Combine(directory, "size"))) * 512;
+
+        /// <summary>
+        /// The disks: model and size.
+        /// </summary>
+        private static string physicalDrivesStr() =>
+            Directory.Exists("/sys/block") ? string.Join(", ", disks().Select(i => $"{model(i)} ({wCommon.byteSizeToString(size(i))})")) : null;
+
+        /// <summary>
+        /// The disks as wDiskInfo.PhysicalDrive, in their order, with their partitions; a partition
+        /// mounted at the root of a drive that drives() reports has that drive as its logical drive.
+        /// </summary>
+        private static JsonArray physicalDrives()
         {
-            if (!Directory.Exists("/sys/block")) return null;
-            var drives = Directory.GetDirectories("/sys/block").Where(i => Directory.Exists(Path.Combine(i, "device")))
-                .Select(i => $"{readLine(Path.Combine(i, "device", "model")) ?? Path.GetFileName(i)} ({wCommon.byteSizeToString(long.Parse(readLine(Path.Combine(i, "size"))) * 512)})");
-            return string.Join(", ", drives);
+            var roots = drives().ToDictionary(i => i.Value.RootDirectory.FullName, i => i.Key);
+            var mounts = File.Exists("/proc/mounts") ? File.ReadLines("/proc/mounts").Select(i => i.Split(' ')).Where(i => i.Length > 2 && roots.ContainsKey(i[1])).ToList() : new List<string[]>();
+            var list = new JsonArray();
+            foreach (var (disk, index) in disks().Select((i, n) => (i, n)))
+            {
+                var partitions = new JsonArray();
+                var partitionDirectories = Directory.GetDirectories(disk).Where(i => File.Exists(Path.Combine(i, "partition"))).OrderBy(i => int.Parse(readLine(Path.Combine(i, "partition"))));
+                foreach (var (partition, partitionIndex) in partitionDirectories.Select((i, n) => (i, n)))
+                {
+                    var item = new JsonObject { ["index"] = partitionIndex, ["size"] = size(partition) };
+                    var mount = mounts.FirstOrDefault(i => i[0] == "/dev/" + Path.GetFileName(partition));
+                    if (mount != null)
+                        item["logicalDrive"] = new JsonObject { ["deviceId"] = roots[mount[1]] + ":", ["fileSystem"] = mount[2], ["volumeName"] = mount[1] };
+                    partitions.Add(item);
+                }
+                var serialNumber = readLine(Path.Combine(disk, "serial")) ?? readLine(Path.Combine(disk, "device", "serial"));
+                list.Add(new JsonObject
+                {
+                    ["index"] = index,
+                    ["model"] = model(disk),
+                    ["serialNumber"] = string.IsNullOrEmpty(serialNumber) ? null : serialNumber,
+                    ["size"] = size(disk),
+                    ["partitions"] = partitions,
+                });
+            }
+            return list;
         }
         #endregion Status
 
