@@ -326,8 +326,8 @@ namespace CentralService
         }
 
         /// <summary>
-        /// The disks of /sys/block with a device behind them, from /proc/diskstats: sectors of 512
-        /// bytes read (5) and written (9), I/Os in progress (11) and milliseconds busy (12).
+        /// The disks that disks() lists, from /proc/diskstats: sectors of 512 bytes read (5) and
+        /// written (9), I/Os in progress (11) and milliseconds busy (12).
         /// </summary>
         private void diskFigures(Figures figures)
         {
@@ -335,10 +335,11 @@ namespace CentralService
             var elapsedMs = (now - lastDiskTime).TotalMilliseconds;
             lastDiskTime = now;
             var stats = new Dictionary<string, long[]>();
+            var names = disks().Select(Path.GetFileName).ToHashSet();
             foreach (var line in File.ReadLines("/proc/diskstats"))
             {
                 var fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                if (!Directory.Exists($"/sys/block/{fields[2]}/device")) continue;
+                if (!names.Contains(fields[2])) continue;
                 var stat = stats[fields[2]] = fields.Skip(3).Select(long.Parse).ToArray();
                 figures.readBytes += stat[2] * 512;
                 figures.writeBytes += stat[6] * 512;
