@@ -247,6 +247,7 @@ namespace ObvaZa
         pxeWriteBytes = 0;
         ramWritebackSizeUsed = 0;
         rdpPort = 0;
+        screenshot = null;
         screenshotBytes = null;
         screenshotRevision = 0;
         systemArchitecture = 0;

@@ -89,9 +89,9 @@ namespace ObvaZa
 
     public Client copy()
     {
-      // dnsIp and diskSettings get new lists, with disk settings copied one by one, so editing the
-      // copy leaves the original lists alone. live is the same object, so both clients share one
-      // status.
+      // dnsIp and diskSettings get new lists (null stays null), with disk settings copied one by
+      // one, so editing the copy leaves the original lists alone. live is the same object, so both
+      // clients share one status.
       return new Client
       {
         mac = mac,
@@ -99,7 +99,7 @@ namespace ObvaZa
         addressIp = addressIp,
         netmaskIp = netmaskIp,
         gatewayIp = gatewayIp,
-        dnsIp = new List<long>(dnsIp),
+        dnsIp = dnsIp != null ? new List<long>(dnsIp) : null,
         autoRunCommand = autoRunCommand,
         autoWol = autoWol,
         bootOption = bootOption,
@@ -110,10 +110,22 @@ namespace ObvaZa
         debugNetPort = debugNetPort,
         debugNetKey = debugNetKey,
         debugSerialComPort = debugSerialComPort,
-        diskSettings = diskSettings.Select(i => i.copy()).ToList(),
+        debugUsbTargetName = debugUsbTargetName,
+        debugUsbBusParams = debugUsbBusParams,
+        diskSettings = diskSettings?.Select(i => i.copy()).ToList(),
+        dontChangeBootOrder = dontChangeBootOrder,
         driverIntelPep = driverIntelPep,
+        gpuGSync = gpuGSync,
+        gpuPhysxProcessor = gpuPhysxProcessor,
+        gpuPreferredPState = gpuPreferredPState,
+        gpuQualityEnhancements = gpuQualityEnhancements,
+        gpuScalingMode = gpuScalingMode,
+        gpuScalingTarget = gpuScalingTarget,
+        gpuVerticalSync = gpuVerticalSync,
         groupName = groupName,
+        hardwareConfig = hardwareConfig,
         isDisabled = isDisabled,
+        isHostNameDisabled = isHostNameDisabled,
         isPermanent = isPermanent,
         monitor1Width = monitor1Width,
         monitor1Height = monitor1Height,

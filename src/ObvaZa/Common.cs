@@ -52,10 +52,10 @@ namespace ObvaZa
             if (timedoutMap.TryGetValue(key, out oldTicks))
             {
                 if (ticks - oldTicks < timeoutMs) return false;
+                return timedoutMap.TryUpdate(key, ticks, oldTicks);
             }
 
-            timedoutMap[key] = ticks;
-            return true;
+            return timedoutMap.TryAdd(key, ticks);
         }
 
         /// <summary>

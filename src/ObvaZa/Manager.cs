@@ -66,7 +66,7 @@ namespace ObvaZa
                 return new ObservableCollection<Manager>(
                     (from i in map.Values
                      where keywords.All(j =>
-                            i._id.Contains(j) ||
+                            i._id.ToLowerInvariant().Contains(j) ||
                             i.lastLoginDateStr.Contains(j) ||
                             i.nameTrimmed?.Contains(j) == true ||
                             i.registerDateStr.Contains(j) ||

@@ -206,7 +206,7 @@ namespace ObvaZa
         /// <summary>
         /// Resolved through the static map on every access.
         /// </summary>
-        public Live live => Live.get(_id.ToString());
+        public Live live => Live.get(_id);
         public string managerNameIdStr => store?.managerNameIdStr;
         public string managerNameTrimmed => store?.managerNameTrimmed;
         public BitmapImage memoryIcon => isOnline ? IconSet.memory16 : null;
@@ -323,11 +323,11 @@ namespace ObvaZa
         }
 
         /// <summary>
-        /// Null when there is no store. Otherwise it holds the client numbers whose disk settings
-        /// reference diskKey.
+        /// Null when there is no store or its client list is not loaded. Otherwise it holds the client
+        /// numbers whose disk settings reference diskKey.
         /// </summary>
-        public HashSet<int> getDiskClientKeySet(long diskKey) => store?.clients.Where(i => i.diskSettings?.Find(j => j.diskKey == diskKey) != null).Select(i => i.number).ToHashSet();
-        public HashSet<int> getDiskOnlineClientKeySet(long diskKey) => store?.clients.Where(i => i.isOnline && i.diskSettings?.Find(j => j.diskKey == diskKey) != null).Select(i => i.number).ToHashSet();
+        public HashSet<int> getDiskClientKeySet(long diskKey) => store?.clients?.Where(i => i.diskSettings?.Find(j => j.diskKey == diskKey) != null).Select(i => i.number).ToHashSet();
+        public HashSet<int> getDiskOnlineClientKeySet(long diskKey) => store?.clients?.Where(i => i.isOnline && i.diskSettings?.Find(j => j.diskKey == diskKey) != null).Select(i => i.number).ToHashSet();
 
         public Tuple<long, long> getDiskSize(long diskKey) => live.diskSizeMap.TryGetValue(diskKey, out var set) ? set : null;
         public void refreshByManager() => changed(nameof(managerNameIdStr));

@@ -10,14 +10,15 @@ using norveRio;
 namespace ObvaZa
 {
     /// <summary>
-    /// Marker with no members. Disk and DiskSetting use it unqualified, since LiteDB is not
-    /// imported here. Cpu and Gpu name LiteDB.BsonIgnore in full instead.
+    /// The model's unqualified BsonIgnore, found before LiteDB's in this namespace. It is LiteDB's
+    /// own attribute, so the database leaves these members out. Cpu and Gpu name LiteDB.BsonIgnore
+    /// in full instead.
     /// </summary>
-    public class BsonIgnoreAttribute : Attribute
+    public class BsonIgnoreAttribute : LiteDB.BsonIgnoreAttribute
     {
     }
 
-    public class BsonIgnoreIfDefaultAttribute : Attribute
+    public class BsonIgnoreIfDefaultAttribute : LiteDB.BsonIgnoreIfDefaultAttribute
     {
     }
 

@@ -80,6 +80,44 @@ namespace TalveVel.Tests
         }
 
         [Fact]
+        public void ClientCopyKeepsEverySettingAndNullLists()
+        {
+            var client = new Client { number = 3, isHostNameDisabled = true, dontChangeBootOrder = true, hardwareConfig = "hw", gpuVerticalSync = 2, debugUsbTargetName = "usb" };
+            var copy = client.copy();
+            Assert.Null(copy.dnsIp);
+            Assert.Null(copy.diskSettings);
+            Assert.True(copy.isHostNameDisabled);
+            Assert.True(copy.dontChangeBootOrder);
+            Assert.Equal("hw", copy.hardwareConfig);
+            Assert.Equal(2, copy.gpuVerticalSync);
+            Assert.Equal("usb", copy.debugUsbTargetName);
+
+            client.dnsIp = new List<long> { 1 };
+            client.diskSettings = new List<DiskSetting> { new DiskSetting { diskKey = 4 } };
+            copy = client.copy();
+            Assert.NotSame(client.dnsIp, copy.dnsIp);
+            Assert.Equal(4, Assert.Single(copy.diskSettings).diskKey);
+        }
+
+        [Fact]
+        public void UnsavedServerAndUnloadedClientsGiveNoStatusOrSet()
+        {
+            var server = new Server { store = new Store() };
+            Assert.Null(server.cpuStr);
+            Assert.False(server.isOnline);
+            Assert.Null(server.getDiskClientKeySet(1));
+            Assert.Null(server.getDiskOnlineClientKeySet(1));
+        }
+
+        [Fact]
+        public void RuntimeMembersCarryTheDatabaseIgnoreAttribute()
+        {
+            Assert.True(Attribute.IsDefined(typeof(DiskSetting).GetProperty("store"), typeof(LiteDB.BsonIgnoreAttribute)));
+            Assert.True(Attribute.IsDefined(typeof(Disk).GetField("store"), typeof(LiteDB.BsonIgnoreAttribute)));
+            Assert.True(Attribute.IsDefined(typeof(Client).GetProperty("dnsIp"), typeof(LiteDB.BsonIgnoreIfDefaultAttribute)));
+        }
+
+        [Fact]
         public void SearchNeedsEveryTermAndCountsGoByManager()
         {
             setManagers();
