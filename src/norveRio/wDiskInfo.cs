@@ -419,11 +419,11 @@ namespace norveRio
                         }
                     }
 
-                    // deviceName is set only when QueryDosDeviceW succeeds. If it is still null
-                    // here, Replace throws, and no handler in this method catches it. Access 0
+                    // deviceName is set only when QueryDosDeviceW succeeds. While it is null no
+                    // device is opened, and the volume is listed without a partition. Access 0
                     // asks only for device metadata, not for read or write rights, and disposition
                     // 3 opens an existing object.
-                    var volumeHandle = CreateFileW(volumeX.deviceName.Replace(@"\Device\", @"\\.\"), 0, 0, IntPtr.Zero, 3, 0, IntPtr.Zero);
+                    var volumeHandle = volumeX.deviceName != null ? CreateFileW(volumeX.deviceName.Replace(@"\Device\", @"\\.\"), 0, 0, IntPtr.Zero, 3, 0, IntPtr.Zero) : new IntPtr(-1);
 
                     if (volumeHandle.ToInt64() != -1)
                     {

@@ -98,7 +98,7 @@ namespace norveRio {
 							deviceName = monitorInfo.DeviceName,
 							deviceString = monitorInfo.DeviceString,
 							devModes = new List<wImport.DEVMODE>(),
-							index = a,
+							index = m,
 							stateFlags = monitorInfo.StateFlags,
 						};
 						adapter.monitors.Add(monitor);

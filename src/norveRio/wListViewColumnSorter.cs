@@ -73,18 +73,20 @@ namespace norveRio
             if (tag != null)
             {
                 sortedTags = tag.Split('/');
-                foreach (var propertyName in sortedTags)
+                foreach (var tagName in sortedTags)
                 {
-                    // A tag property listed in sorts uses that sort's direction; any other uses
-                    // defaultDirection.
+                    // A leading '-' asks for descending order. Otherwise a tag property listed in
+                    // sorts uses that sort's direction; any other uses defaultDirection.
+                    var propertyName = tagName.TrimStart('-');
                     var i = sorts.FirstOrDefault(i2 => i2.propertyName == propertyName);
-                    if (i != null) listView.Items.SortDescriptions.Add(new SortDescription(i.propertyName, i.direction));
+                    if (propertyName != tagName) listView.Items.SortDescriptions.Add(new SortDescription(propertyName, ListSortDirection.Descending));
+                    else if (i != null) listView.Items.SortDescriptions.Add(new SortDescription(i.propertyName, i.direction));
                     else listView.Items.SortDescriptions.Add(new SortDescription(propertyName, defaultDirection));
                 }
             }
 
             // sorts that are not in parameter tag
-            foreach (var i in sorts) if (!i.isHighPriority) if (sortedTags == null || sortedTags.FirstOrDefault(i2 => i2 == i.propertyName) == null) listView.Items.SortDescriptions.Add(new SortDescription(i.propertyName, i.direction));
+            foreach (var i in sorts) if (!i.isHighPriority) if (sortedTags == null || sortedTags.FirstOrDefault(i2 => i2.TrimStart('-') == i.propertyName) == null) listView.Items.SortDescriptions.Add(new SortDescription(i.propertyName, i.direction));
         }
 
         public class Sort

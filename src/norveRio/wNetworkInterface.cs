@@ -238,10 +238,10 @@ namespace norveRio
 
                 // A count of zero yields an empty Table array rather than null.
                 for (int i = 0; i < (long)table.NumEntries; ++i) {
-                    // Rows start IntPtr.Size bytes after the table start: the leading NumEntries
-                    // count is padded to pointer width. With 8-byte pointers, row 2 begins at base
-                    // + 8 + 2 * size.
-                    var ptr = new IntPtr(intPtr.ToInt64() + IntPtr.Size + i * size);
+                    // Rows start 8 bytes after the table start: the leading NumEntries count is
+                    // padded to the rows' 8-byte alignment (InterfaceLuid), in 32-bit processes
+                    // too. Row 2 begins at base + 8 + 2 * size.
+                    var ptr = new IntPtr(intPtr.ToInt64() + 8 + i * size);
                     table.Table[i] = (MIB_IPNET_ROW2)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(MIB_IPNET_ROW2));
                 }
 

@@ -862,10 +862,12 @@ namespace norveRio
                     {
                         // Only an exception from the handler that is a SocketException with a
                         // listed code lets the new socket go on to receive. Any other exception
-                        // closes only the accepted socket, not the listener.
+                        // closes only the accepted socket, not the listener, which posts its next
+                        // accept.
                         if (!isIgnoreException((exception as SocketException)?.ErrorCode))
                         {
                             acceptedSocket.close(false);
+                            beginAccept();
                             break;
                         }
                     }
