@@ -1,4 +1,8 @@
+using System;
+using System.Runtime.Serialization;
 using System.Security;
+using System.Security.Cryptography;
+using System.Text;
 using norveRio;
 using System.IO;
 
@@ -14,9 +18,11 @@ namespace TalveVel
 
         public string id = null;
         /// <summary>
-        /// Stored as plain text in the JSON file next to the executable.
+        /// Kept in memory only. The JSON file holds it as pwProtected, encrypted with DPAPI for the
+        /// current Windows user.
         /// </summary>
-        public string pw = null;
+        [IgnoreDataMember] public string pw = null;
+        public string pwProtected = null;
 
         // 관리자 컬럼
 
@@ -67,7 +73,12 @@ namespace TalveVel
                 Setting setting = null;
                 // A missing or unreadable file keeps the current settings, and every field then
                 // keeps its default value.
-                if (wJson.deserializeJsonFromFile(out setting, Path.Combine(wCommon.baseDirectory, "TalveVel.json"))) App.setting = setting;
+                if (wJson.deserializeJsonFromFile(out setting, Path.Combine(wCommon.baseDirectory, "TalveVel.json")))
+                {
+                    App.setting = setting;
+                    // A password protected for another user leaves pw empty.
+                    if (setting.pwProtected != null) setting.pw = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(setting.pwProtected), null, DataProtectionScope.CurrentUser));
+                }
             }
             catch
             {
@@ -79,6 +90,7 @@ namespace TalveVel
             {
                 // Always writes App.setting, whatever instance save() is called on; write errors
                 // are swallowed, so a failed save is silent.
+                App.setting.pwProtected = App.setting.pw != null ? Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(App.setting.pw), null, DataProtectionScope.CurrentUser)) : null;
                 wJson.serializeJsonToFile(App.setting, true, Path.Combine(wCommon.baseDirectory, "TalveVel.json"));
             }
             catch

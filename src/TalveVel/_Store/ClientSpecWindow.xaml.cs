@@ -57,13 +57,13 @@ namespace TalveVel._Store
                     // values become empty fields.
                     sb.AppendLine($"{client.number},\"{client.addressIpStr}\",\"{client.macStr}\",\"{client.baseboard ?? ""}\",\"{client.cpuStrOnly ?? ""}\",\"{client.memoryStrOnly ?? ""}\",\"{client.gpuStrOnly ?? ""}\",\"{client.gpuHardwareIds ?? ""}\",\"{client.nicStr ?? ""}\",\"{client.nicHardwareIds ?? ""}\",\"{client.physicalDrivesStr ?? ""}\"");
                 }
-                // Write errors are swallowed, so no confirmation is shown and the user gets no
-                // error either.
+                // A write error skips the confirmation and is shown instead.
                 System.IO.File.WriteAllText(saveFileDialog.FileName, sb.ToString(), System.Text.Encoding.UTF8);
                 wMessageBox.show(this, "저장되었습니다.", "확인", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            catch
+            catch (Exception exception)
             {
+                wMessageBox.show(this, $"저장을 실패하였습니다. ({exception.Message})", "저장 실패", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
     }

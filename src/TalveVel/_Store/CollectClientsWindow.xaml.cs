@@ -70,11 +70,11 @@ namespace TalveVel._Store
 
 				foreach (var newClient in newClients)
 				{
-					// A client is skipped if its MAC or IP already appears in the list, so
-					// repeated replies do not duplicate rows.
-					if (oldClients.Find(i => i.mac == newClient.mac || i.addressIp == newClient.addressIp) == null)
+					// A client is skipped if its MAC or IP (other than 0, unassigned) already
+					// appears in the list, so repeated replies do not duplicate rows.
+					if (oldClients.Find(i => i.mac == newClient.mac || newClient.addressIp != 0 && i.addressIp == newClient.addressIp) == null)
 					{
-						bool isRegistered = store.clients?.Find(i => i.mac == newClient.mac || i.addressIp == newClient.addressIp) != null;
+						bool isRegistered = store.clients?.Find(i => i.mac == newClient.mac || newClient.addressIp != 0 && i.addressIp == newClient.addressIp) != null;
 						Server regServer = store.servers.Find(i => wCommon.ipAddressToIpUInt(i.openedIpEndPoint?.Address) == newClient.addressIp);
 						bool isRegisteredServer = newClient.addressIp != 0 && regServer != null;
 						bool isGateway = newClient.addressIp != 0 && newClient.addressIp == newClient.gatewayIp;

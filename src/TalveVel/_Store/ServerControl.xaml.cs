@@ -686,6 +686,7 @@ namespace TalveVel._Store
             }
             else if (norveRio.wMessageBox.show(this, "선택된 디스크들을 삭제하시겠습니까?", "삭제 확인", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.None) != MessageBoxResult.Yes) return;
 
+            bool isDeleted = false;
             try
             {
                 diskListView.IsEnabled = false;
@@ -699,16 +700,18 @@ namespace TalveVel._Store
                 {
                     norveRio.wMessageBox.show(this, $"삭제를 실패하였습니다. ({c.responseStatusCode})", "삭제 실패", MessageBoxButton.OK, MessageBoxImage.Hand, MessageBoxResult.None);
                 }
+                else isDeleted = true;
             }
             catch { }
 
             try
             {
                 bool containsClient = false;
-                foreach (Client i in store.clients)
+                if (isDeleted) foreach (Client i in store.clients)
                 {
-                    // Client disk settings that point to any deleted key are removed. The clients
-                    // are sent back only when at least one of them changed.
+                    // Once the disks are deleted, client disk settings that point to any deleted
+                    // key are removed. The clients are sent back only when at least one of them
+                    // changed.
                     if (i.diskSettings.RemoveAll(i1 => (disks.Find(j => (j.key == i1.diskKey)) != null)) > 0) containsClient = true;
                 }
                 // All of the store's clients are sent as a single Modify request, including the

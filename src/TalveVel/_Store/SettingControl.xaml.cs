@@ -80,11 +80,16 @@ namespace TalveVel._Store
             isClientLicenseTypeComboBoxSelectionChanging = true;
             clientLicenseTypeComboBox.SelectedIndex = (int?)store?.clientLicenseType ?? -1;
             isClientLicenseTypeComboBoxSelectionChanging = false;
-            // The count row starts hidden in XAML and is only switched on here for a long licence.
+            // The count row starts hidden in XAML and shows here only for a long licence.
             if (store?.clientLicenseType == ClientLicenseType.Long)
             {
                 clientLicenseCountTextBlock.Visibility = Visibility.Visible;
                 clientLicenseCountTextBox.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                clientLicenseCountTextBlock.Visibility = Visibility.Hidden;
+                clientLicenseCountTextBox.Visibility = Visibility.Hidden;
             }
             // A count of 0 is shown as an empty box rather than "0".
             clientLicenseCountTextBox.Text = (store?.clientLicenseCount > 0) ? store?.clientLicenseCount.ToString() : null;

@@ -147,10 +147,10 @@ namespace TalveVel._Store {
                         continue;
                     }
                     var freeSizeTotal = freeSize.Sum(j => j.Value);
-                    // Skip this server when its summed free space plus a 1 GiB margin covers the
-                    // writeback size. For example, 3 GiB free against a 3.5 GiB writeback passes,
-                    // since 3 + 1 >= 3.5. Only a shortfall beyond that margin is reported.
-                    if (freeSizeTotal + 1024L * 1024 * 1024 >= writebackSize) {
+                    // Skip this server when its summed free space covers the writeback size with a
+                    // 1 GiB margin to spare. For example, 4 GiB free against a 3.5 GiB writeback is
+                    // reported, since 4 < 3.5 + 1.
+                    if (freeSizeTotal >= writebackSize + 1024L * 1024 * 1024) {
                         continue;
                     }
                     sb.AppendLine();
