@@ -323,8 +323,8 @@ namespace ObvaZa
         }
 
         /// <summary>
-        /// Null when there is no store or its client list is not loaded. Otherwise it holds the client
-        /// numbers whose disk settings reference diskKey.
+        /// Null when there is no store or its client list is not loaded. Otherwise it holds the
+        /// client numbers whose disk settings reference diskKey.
         /// </summary>
         public HashSet<int> getDiskClientKeySet(long diskKey) => store?.clients?.Where(i => i.diskSettings?.Find(j => j.diskKey == diskKey) != null).Select(i => i.number).ToHashSet();
         public HashSet<int> getDiskOnlineClientKeySet(long diskKey) => store?.clients?.Where(i => i.isOnline && i.diskSettings?.Find(j => j.diskKey == diskKey) != null).Select(i => i.number).ToHashSet();
