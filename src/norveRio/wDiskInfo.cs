@@ -370,23 +370,23 @@ namespace norveRio
 
             var volumeName = new StringBuilder(260);
 
-            var volume = FindFirstVolumeW(volumeName, volumeName.Capacity);
+            var findVolumeHandle = FindFirstVolumeW(volumeName, volumeName.Capacity);
 
             // An INVALID_HANDLE_VALUE result means no volume could be listed. In that case no
             // volume is linked and no find handle needs closing.
-            if (volume.ToInt64() != -1)
+            if (findVolumeHandle.ToInt64() != -1)
             {
                 do
                 {
-                    var volumeX = new Volume();
-                    volumeX.volumeName = volumeName.ToString();
+                    var volume = new Volume();
+                    volume.volumeName = volumeName.ToString();
 
                     // This string is used as an output buffer of 1024 UTF-16 characters, and the
                     // API writes into its memory. If a volume has more mount paths than fit, the
                     // call fails and the volume gets no DOS names.
                     var dosNames = new string('\0', 1024);
 
-                    if (GetVolumePathNamesForVolumeNameW(volumeX.volumeName, dosNames, dosNames.Length, out var returnLength))
+                    if (GetVolumePathNamesForVolumeNameW(volume.volumeName, dosNames, dosNames.Length, out var returnLength))
                     {
                         // The buffer holds a list of strings, each ending in a null, with an extra
                         // null at the end of the list. Reading stops at the empty string or at
@@ -397,7 +397,7 @@ namespace norveRio
                             if (dosNames[i] == '\0') { break; }
 
                             var n = dosNames.Substring(i, dosNames.IndexOf('\0', i) - i);
-                            volumeX.dosNames.Add(n);
+                            volume.dosNames.Add(n);
                             i += n.Length + 1;
                         }
                     }
@@ -405,9 +405,9 @@ namespace norveRio
                     // Volume GUID paths have the form "\\?\Volume{GUID}\". QueryDosDeviceW takes
                     // the name with no "\\?\" prefix and no trailing backslash, so four characters
                     // come off the front and one off the end.
-                    if (volumeX.volumeName.Length >= 6 && volumeX.volumeName.StartsWith(@"\\?\") && volumeX.volumeName.EndsWith(@"\"))
+                    if (volume.volumeName.Length >= 6 && volume.volumeName.StartsWith(@"\\?\") && volume.volumeName.EndsWith(@"\"))
                     {
-                        var name = volumeX.volumeName.Substring(4, volumeX.volumeName.Length - 5);
+                        var name = volume.volumeName.Substring(4, volume.volumeName.Length - 5);
 
                         var targetPath = new StringBuilder(260);
 
@@ -415,7 +415,7 @@ namespace norveRio
 
                         if (count > 0)
                         {
-                            volumeX.deviceName = targetPath.ToString();
+                            volume.deviceName = targetPath.ToString();
                         }
                     }
 
@@ -423,24 +423,24 @@ namespace norveRio
                     // device is opened, and the volume is listed without a partition. Access 0
                     // asks only for device metadata, not for read or write rights, and disposition
                     // 3 opens an existing object.
-                    var volumeHandle = volumeX.deviceName != null ? CreateFileW(volumeX.deviceName.Replace(@"\Device\", @"\\.\"), 0, 0, IntPtr.Zero, 3, 0, IntPtr.Zero) : new IntPtr(-1);
+                    var volumeHandle = volume.deviceName != null ? CreateFileW(volume.deviceName.Replace(@"\Device\", @"\\.\"), 0, 0, IntPtr.Zero, 3, 0, IntPtr.Zero) : new IntPtr(-1);
 
                     if (volumeHandle.ToInt64() != -1)
                     {
-                        var sDNSize = Marshal.SizeOf(typeof(STORAGE_DEVICE_NUMBER));
+                        var storageDeviceNumberSize = Marshal.SizeOf(typeof(STORAGE_DEVICE_NUMBER));
 
-                        IntPtr sDNPtr;
+                        IntPtr storageDeviceNumberPtr;
 
-                        sDNPtr = Marshal.AllocHGlobal(sDNSize);
+                        storageDeviceNumberPtr = Marshal.AllocHGlobal(storageDeviceNumberSize);
 
                         // The call fills in the disk number and partition number for this volume,
                         // which are used to find the matching drive and partition below.
                         if (DeviceIoControl(volumeHandle, FSCTL_GET_STORAGE_DEVICE_NUMBER,
-                            IntPtr.Zero, 0, sDNPtr, (uint)sDNSize, out var bytesReturned, IntPtr.Zero))
+                            IntPtr.Zero, 0, storageDeviceNumberPtr, (uint)storageDeviceNumberSize, out var bytesReturned, IntPtr.Zero))
                         {
-                            var sDN = (STORAGE_DEVICE_NUMBER)Marshal.PtrToStructure(sDNPtr, typeof(STORAGE_DEVICE_NUMBER));
+                            var storageDeviceNumber = (STORAGE_DEVICE_NUMBER)Marshal.PtrToStructure(storageDeviceNumberPtr, typeof(STORAGE_DEVICE_NUMBER));
 
-                            if (physicalDrives.Find((x) => (long)x.index == sDN.deviceNumber) is PhysicalDrive physicalDrive)
+                            if (physicalDrives.Find((x) => x.index == storageDeviceNumber.deviceNumber) is PhysicalDrive physicalDrive)
                             {
                                 if (physicalDrive.partitionsParsedDirectly)
                                 {
@@ -448,16 +448,16 @@ namespace norveRio
                                     // indexes count from 0, so partition 0 matches partitionNumber
                                     // 1. This holds only for tables parsed directly, which is why
                                     // the check above is needed.
-                                    if (physicalDrive.partitions.Find((x) => (long)(x.index + 1) == sDN.partitionNumber) is Partition partition)
+                                    if (physicalDrive.partitions.Find((x) => x.index + 1 == storageDeviceNumber.partitionNumber) is Partition partition)
                                     {
                                         // Once a partition has a volume, the first volume found
                                         // keeps it. Later volumes that report the same device and
                                         // partition number are not linked.
                                         if (partition.volume == null)
                                         {
-                                            volumeX.partition = partition;
+                                            volume.partition = partition;
 
-                                            partition.volume = volumeX;
+                                            partition.volume = volume;
                                         }
                                     }
                                 }
@@ -465,14 +465,14 @@ namespace norveRio
                         }
 
                         // Freed here only when DeviceIoControl and the lookups above do not throw.
-                        Marshal.FreeHGlobal(sDNPtr);
+                        Marshal.FreeHGlobal(storageDeviceNumberPtr);
 
                         CloseHandle(volumeHandle);
                     }
                 }
-                while (FindNextVolumeW(volume, volumeName, volumeName.Capacity));
+                while (FindNextVolumeW(findVolumeHandle, volumeName, volumeName.Capacity));
 
-                FindVolumeClose(volume);
+                FindVolumeClose(findVolumeHandle);
             }
 
             #region logicalDrives

@@ -154,8 +154,8 @@ namespace norveRio
 			public GptPartitionTableEntry gptPartitionTableEntry;
 			public PartitionTableEntry(wDiskPartition diskPartition, MbrPartitionTableEntry mbrPartitionTableEntry)
 			{
-				logicalBlockAddress = (UInt64)mbrPartitionTableEntry.startingLba;
-				logicalBlockCount = (UInt64)mbrPartitionTableEntry.blockCount;
+				logicalBlockAddress = mbrPartitionTableEntry.startingLba;
+				logicalBlockCount = mbrPartitionTableEntry.blockCount;
 				this.mbrPartitionTableEntry = mbrPartitionTableEntry;
 				this.gptPartitionTableEntry = null;
 			}
@@ -366,12 +366,12 @@ namespace norveRio
 				{
 					return new Win32Exception(Marshal.GetLastWin32Error());
 				}
-				UInt32 BytesRead;
-				if (WriteFile(hFile, buffer, bufferLength, out BytesRead, IntPtr.Zero) == false)
+				UInt32 BytesWritten;
+				if (WriteFile(hFile, buffer, bufferLength, out BytesWritten, IntPtr.Zero) == false)
 				{
 					return new Win32Exception(Marshal.GetLastWin32Error());
 				}
-				if (BytesRead != bufferLength)
+				if (BytesWritten != bufferLength)
 				{
 					return new Win32Exception(ERROR_UNIDENTIFIED_ERROR);
 				}
@@ -388,9 +388,9 @@ namespace norveRio
 			// Both the primary header (myLBA) and the backup header (alternateLBA) are updated in
 			// turn, each with its own entry array, so the two copies stay consistent; a failure on
 			// the second leaves the first already written.
-			foreach (UInt64 diskPartitionsLba in new UInt64[] { gptHeader.myLBA, gptHeader.alternateLBA })
+			foreach (UInt64 headerLba in new UInt64[] { gptHeader.myLBA, gptHeader.alternateLBA })
 			{
-				UInt64 headerOffset = diskPartitionsLba * this.blockSize;
+				UInt64 headerOffset = headerLba * this.blockSize;
 				byte[] headerBytes = new byte[this.blockSize];
 				if ((result = read(headerOffset, headerBytes, this.blockSize, readArg)) != null)
 				{
@@ -400,7 +400,7 @@ namespace norveRio
 				wGptHeader gptHeader = new wGptHeader(headerBytes, 0);
 				// The header is re-read from disk rather than taken from the parsed copy, so
 				// offsets and sizes come from what is currently stored at each location.
-				uint partitionArraySize = (UInt32)(gptHeader.numberOfPartitionEntries * gptHeader.sizeOfPartitionEntry);
+				uint partitionArraySize = gptHeader.numberOfPartitionEntries * gptHeader.sizeOfPartitionEntry;
 				UInt64 partitionArrayOffset = gptHeader.partitionEntryLBA * this.blockSize;
 				byte[] partitionArrayBytes = new byte[partitionArraySize];
 				if ((result = read(partitionArrayOffset, partitionArrayBytes, partitionArraySize, readArg)) != null)
@@ -490,7 +490,7 @@ namespace norveRio
 			if (partitionType == Type.GPT)
 			{
 				// LBA 산정
-				UInt64 diskPartitionLba = (UInt64)mbrPartitionTableEntries[0].startingLba * (UInt64)this.blockSize;
+				UInt64 diskPartitionLba = (UInt64)mbrPartitionTableEntries[0].startingLba * this.blockSize;
 				// 크기를 벗어나는 값
 				if (diskPartitionLba + this.blockSize > this.totalSize)
 				{
@@ -548,14 +548,11 @@ namespace norveRio
 				this.gptHeader = gptHeader;
 				gptPartitionTableEntries.Capacity = 128;
 				// 파티션 엔트리의 크기를 계산
-				UInt32 partitionArraySize = (UInt32)(gptHeader.numberOfPartitionEntries * gptHeader.sizeOfPartitionEntry);
-				// With 512-byte blocks the 16 KiB array spans 32 blocks; this count is not used
-				// further.
-				UInt64 partitionCount = partitionArraySize / this.blockSize;
+				UInt32 partitionArraySize = gptHeader.numberOfPartitionEntries * gptHeader.sizeOfPartitionEntry;
 				// 배열 크기 조정
 				data = new byte[partitionArraySize];
 				// LBA 산정
-				UInt64 diskPartitionsLba = (UInt64)gptHeader.partitionEntryLBA * this.blockSize; // 얘네가 Partition 인가보다.
+				UInt64 diskPartitionsLba = gptHeader.partitionEntryLBA * this.blockSize; // 얘네가 Partition 인가보다.
 				// 크기를 벗어나는 값
 				if (diskPartitionsLba + partitionArraySize > this.totalSize)
 				{

@@ -42,9 +42,8 @@ namespace norveRio {
 				return null;
 			}
 			try {
-				var pwStrip = new Rfc2898DeriveBytes(password, this.salt, 1024);
-				var enResult = encrypt(bytes, pwStrip.GetBytes(32), pwStrip.GetBytes(16));
-				return enResult;
+				var keyDerivation = new Rfc2898DeriveBytes(password, this.salt, 1024);
+				return encrypt(bytes, keyDerivation.GetBytes(32), keyDerivation.GetBytes(16));
 			} catch {
 				return null;
 			}
@@ -56,8 +55,8 @@ namespace norveRio {
 			}
 			try {
 				var utf8Bytes = Encoding.UTF8.GetBytes(str);
-				var pwStrip = new Rfc2898DeriveBytes(password, this.salt, 1024);
-				var enResult = encrypt(utf8Bytes, pwStrip.GetBytes(32), pwStrip.GetBytes(16));
+				var keyDerivation = new Rfc2898DeriveBytes(password, this.salt, 1024);
+				var enResult = encrypt(utf8Bytes, keyDerivation.GetBytes(32), keyDerivation.GetBytes(16));
 				if (enResult == null) {
 					return null;
 				}
@@ -72,8 +71,7 @@ namespace norveRio {
 				return null;
 			}
 			try {
-				var enResult = this.encrypt(wCommon.compressGZip(bytes), password);
-				return enResult;
+				return this.encrypt(wCommon.compressGZip(bytes), password);
 			} catch {
 				return null;
 			}
@@ -84,9 +82,7 @@ namespace norveRio {
 				return null;
 			}
 			try {
-				var utf8Bytes = Encoding.UTF8.GetBytes(str);
-				var enResult = encryptAndCompress(utf8Bytes, password);
-				return enResult;
+				return encryptAndCompress(Encoding.UTF8.GetBytes(str), password);
 			} catch {
 				return null;
 			}
@@ -119,9 +115,8 @@ namespace norveRio {
 				return null;
 			}
 			try {
-				var pwStrip = new Rfc2898DeriveBytes(password, this.salt, 1024);
-				var enResult = decrypt(bytes, pwStrip.GetBytes(32), pwStrip.GetBytes(16));
-				return enResult;
+				var keyDerivation = new Rfc2898DeriveBytes(password, this.salt, 1024);
+				return decrypt(bytes, keyDerivation.GetBytes(32), keyDerivation.GetBytes(16));
 			} catch {
 				return null;
 			}
@@ -133,12 +128,12 @@ namespace norveRio {
 			}
 			try {
 				var bytes = wCommon.hexStringToBytes(hexStr);
-				var pwStrip = new Rfc2898DeriveBytes(password, this.salt, 1024);
-				var enBytes = decrypt(bytes, pwStrip.GetBytes(32), pwStrip.GetBytes(16));
-				if (enBytes == null) {
+				var keyDerivation = new Rfc2898DeriveBytes(password, this.salt, 1024);
+				var decrypted = decrypt(bytes, keyDerivation.GetBytes(32), keyDerivation.GetBytes(16));
+				if (decrypted == null) {
 					return null;
 				}
-				return Encoding.UTF8.GetString(enBytes);
+				return Encoding.UTF8.GetString(decrypted);
 			} catch {
 				return null;
 			}
@@ -167,9 +162,7 @@ namespace norveRio {
 				return null;
 			}
 			try {
-				var bytesUncompressedDec = this.decompressAndDecrypt(bytes, password);
-				var utf8Str = Encoding.UTF8.GetString(bytesUncompressedDec);
-				return utf8Str;
+				return Encoding.UTF8.GetString(this.decompressAndDecrypt(bytes, password));
 			} catch {
 				return null;
 			}

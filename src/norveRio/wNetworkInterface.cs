@@ -237,7 +237,7 @@ namespace norveRio
                 var size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(MIB_IPNET_ROW2));
 
                 // A count of zero yields an empty Table array rather than null.
-                for (int i = 0; i < (long)table.NumEntries; ++i) {
+                for (int i = 0; i < table.NumEntries; ++i) {
                     // Rows start 8 bytes after the table start: the leading NumEntries count is
                     // padded to the rows' 8-byte alignment (InterfaceLuid), in 32-bit processes
                     // too. Row 2 begins at base + 8 + 2 * size.

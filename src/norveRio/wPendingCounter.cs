@@ -97,7 +97,7 @@ namespace norveRio {
 		}
 
 		//returns true if is zero
-		private bool lockAndIsZero2() {
+		private bool lockAndIsZero() {
 			int currentCount;
 			do {
 				currentCount = _count;
