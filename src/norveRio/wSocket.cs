@@ -820,9 +820,9 @@ namespace norveRio
                         // The accepted socket is handed to a new wrapper from
                         // acceptedSocketCreator. That wrapper inherits this listener's receive
                         // buffer size and gets a fresh receive stream.
-                        var temp = socket.EndAccept(ar);
+                        var newSocket = socket.EndAccept(ar);
                         acceptedSocket = acceptedSocketCreator();
-                        acceptedSocket.socket = temp;
+                        acceptedSocket.socket = newSocket;
 
                         acceptedSocket.localEndPoint = acceptedSocket.socket.LocalEndPoint;
                         acceptedSocket.remoteEndPoint = acceptedSocket.socket.RemoteEndPoint;
