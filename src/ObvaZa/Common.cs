@@ -166,8 +166,7 @@ namespace ObvaZa
         /// </summary>
         public static void resetTimeout(string key)
         {
-            int oldTicks;
-            timedoutMap.TryRemove(key, out oldTicks);
+            timedoutMap.TryRemove(key, out _);
         }
     }
 }

@@ -81,7 +81,7 @@ namespace ObvaZa
         /// <summary>
         /// A null id returns null instead of reaching Dictionary, which throws on a null key.
         /// </summary>
-        public static Manager getOne(string _id) => _id != null && map.TryGetValue(_id, out var field) ? field : null;
+        public static Manager getOne(string _id) => _id != null && map.TryGetValue(_id, out var manager) ? manager : null;
         /// <summary>
         /// The count columns are computed from Store, so bindings must be told to re-read them
         /// after store data changes.
@@ -184,13 +184,13 @@ namespace ObvaZa
         /// </summary>
         public int CompareTo(object obj)
         {
-            var f = (Manager)obj;
-            if (this == f) return 0;
+            var other = (Manager)obj;
+            if (this == other) return 0;
             
-            var compared = name.CompareTo(f.name);
+            var compared = name.CompareTo(other.name);
             if (compared != 0) return compared;
 
-            return _id.CompareTo(f._id);
+            return _id.CompareTo(other._id);
         }
         #endregion
 

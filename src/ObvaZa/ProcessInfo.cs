@@ -23,7 +23,7 @@ namespace ObvaZa
                 // to it is lost.
                 if (id <= 0) return new Live();
                 lock (map)
-                    return map.TryGetValue(id, out var field) ? field : map[id] = new Live();
+                    return map.TryGetValue(id, out var live) ? live : map[id] = new Live();
             }
         }
         #endregion LiveMap

@@ -81,7 +81,7 @@ namespace ObvaZa
             {
                 if (string.IsNullOrEmpty(_serverId)) return new Server.Live();
                 lock (map)
-                    return map.TryGetValue(_serverId, out var field) ? field : map[_serverId] = new Server.Live();
+                    return map.TryGetValue(_serverId, out var live) ? live : map[_serverId] = new Server.Live();
             }
             /// <summary>
             /// After removal, the next get for this id starts from an empty Live.
@@ -105,7 +105,7 @@ namespace ObvaZa
                 {
                     var t = totalVisibleMemory;
                     var f = freePhysicalMemory;
-                    return t != null && f != null ? t.Value - f.Value : (ulong?)null;
+                    return t != null && f != null ? t.Value - f.Value : null;
                 }
             }
             /// <summary>
@@ -129,7 +129,7 @@ namespace ObvaZa
             {
                 if (number <= 0) return new Client.Live();
                 lock (clientLiveMap)
-                    return clientLiveMap.TryGetValue(number, out var field) ? field : clientLiveMap[number] = new Client.Live() { number = number };
+                    return clientLiveMap.TryGetValue(number, out var clientLive) ? clientLive : clientLiveMap[number] = new Client.Live() { number = number };
             }
             #endregion
         }
@@ -371,13 +371,13 @@ namespace ObvaZa
         /// </summary>
         public int CompareTo(object obj)
         {
-            var f = (Server)obj;
-            if (this == f) return 0;
+            var other = (Server)obj;
+            if (this == other) return 0;
 
-            var compared = name.CompareTo(f.name);
+            var compared = name.CompareTo(other.name);
             if (compared != 0) return compared;
 
-            return _id.CompareTo(f._id);
+            return _id.CompareTo(other._id);
         }
         #endregion
 

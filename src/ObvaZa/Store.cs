@@ -38,7 +38,7 @@ namespace ObvaZa
             {
                 if (string.IsNullOrEmpty(_storeId)) return new Store.Live();
                 lock (map)
-                    return map.TryGetValue(_storeId, out var field) ? field : map[_storeId] = new Store.Live();
+                    return map.TryGetValue(_storeId, out var live) ? live : map[_storeId] = new Store.Live();
             }
 
             private object find(string key)
@@ -128,7 +128,7 @@ namespace ObvaZa
         #endregion Data
 
         #region Data Invokers
-        public static Store getById(string _id) => _id != null && map.TryGetValue(_id, out var field) ? field : null;
+        public static Store getById(string _id) => _id != null && map.TryGetValue(_id, out var store) ? store : null;
 
         /// <summary>
         /// Every space-separated term must match a field (AND across terms). Deleted stores stay
