@@ -1093,7 +1093,7 @@ namespace TalveVel._Store
 				groupName = null;
 			}
 
-			bool? isHostNameDisabled = (this.isHostNameDisabledComboBox.SelectedIndex == 0 ? false : (this.isHostNameDisabledComboBox.SelectedIndex == 1 ? true : (bool?)null));
+			bool? isHostNameDisabled = (this.isHostNameDisabledComboBox.SelectedIndex == 0 ? false : (this.isHostNameDisabledComboBox.SelectedIndex == 1 ? true : null));
 			string name = this.nameTextBox.Text?.Trim();
 			// Host names are cut to 15 characters, and the shortened name is written back to the
 			// box so the user sees the cut.
@@ -1312,10 +1312,10 @@ namespace TalveVel._Store
 				}
 			}
 
-			bool? isDisabled = (this.disableComboBox.SelectedIndex == 0 ? false : (this.disableComboBox.SelectedIndex == 1 ? true : (bool?)null));
-			bool? autoWol = (this.autoWolComboBox.SelectedIndex == 0 ? false : (this.autoWolComboBox.SelectedIndex == 1 ? true : (bool?)null));
-			bool? powerSavingMode = (this.powerSavingComboBox.SelectedIndex == 0 ? false : (this.powerSavingComboBox.SelectedIndex == 1 ? true : (bool?)null));
-			bool? driverIntelPep = (this.driverIntelPepComboBox.SelectedIndex == 0 ? false : (this.driverIntelPepComboBox.SelectedIndex == 1 ? true : (bool?)null));
+			bool? isDisabled = (this.disableComboBox.SelectedIndex == 0 ? false : (this.disableComboBox.SelectedIndex == 1 ? true : null));
+			bool? autoWol = (this.autoWolComboBox.SelectedIndex == 0 ? false : (this.autoWolComboBox.SelectedIndex == 1 ? true : null));
+			bool? powerSavingMode = (this.powerSavingComboBox.SelectedIndex == 0 ? false : (this.powerSavingComboBox.SelectedIndex == 1 ? true : null));
+			bool? driverIntelPep = (this.driverIntelPepComboBox.SelectedIndex == 0 ? false : (this.driverIntelPepComboBox.SelectedIndex == 1 ? true : null));
 
 			List<DiskSetting> diskSettings = this.diskListView2.ItemsSource as List<DiskSetting>;
 			// RAM write-back sizes are clamped to the range 0 to 4 GB before they are sent.
@@ -1627,16 +1627,16 @@ namespace TalveVel._Store
 						client.monitor1Scale = monitor1Scale.GetValueOrDefault();
 						client.monitor1IsPrimary = monitor1IsPrimary.GetValueOrDefault();
 						// The int.MinValue marker is turned back into null for the client.
-						client.monitor1PositionX = (monitor1PositionX == int.MinValue ? (int?)null : monitor1PositionX);
-						client.monitor1PositionY = (monitor1PositionY == int.MinValue ? (int?)null : monitor1PositionY);
+						client.monitor1PositionX = (monitor1PositionX == int.MinValue ? null : monitor1PositionX);
+						client.monitor1PositionY = (monitor1PositionY == int.MinValue ? null : monitor1PositionY);
 						client.monitor1Rotation = monitor1Rotation.GetValueOrDefault();
 						client.monitor2Width = monitor2Width.GetValueOrDefault(-1);
 						client.monitor2Height = monitor2Height.GetValueOrDefault(-1);
 						client.monitor2Frequency = monitor2Frequency.GetValueOrDefault(-1);
 						client.monitor2Scale = monitor2Scale.GetValueOrDefault();
 						client.monitor2IsPrimary = monitor2IsPrimary.GetValueOrDefault();
-						client.monitor2PositionX = (monitor2PositionX == int.MinValue ? (int?)null : monitor2PositionX);
-						client.monitor2PositionY = (monitor2PositionY == int.MinValue ? (int?)null : monitor2PositionY);
+						client.monitor2PositionX = (monitor2PositionX == int.MinValue ? null : monitor2PositionX);
+						client.monitor2PositionY = (monitor2PositionY == int.MinValue ? null : monitor2PositionY);
 						client.monitor2Rotation = monitor2Rotation.GetValueOrDefault();
 						client.number = i;
 						client.personalDiskSizeGB = personalDiskSizeGB.Value;
@@ -1799,11 +1799,11 @@ namespace TalveVel._Store
 						}
 						if (monitor1PositionX.HasValue == true)
 						{
-							client.monitor1PositionX = (monitor1PositionX == int.MinValue ? (int?)null : monitor1PositionX);
+							client.monitor1PositionX = (monitor1PositionX == int.MinValue ? null : monitor1PositionX);
 						}
 						if (monitor1PositionY.HasValue == true)
 						{
-							client.monitor1PositionY = (monitor1PositionY == int.MinValue ? (int?)null : monitor1PositionY);
+							client.monitor1PositionY = (monitor1PositionY == int.MinValue ? null : monitor1PositionY);
 						}
 						if (monitor1Rotation.HasValue == true)
 						{
@@ -1831,11 +1831,11 @@ namespace TalveVel._Store
 						}
 						if (monitor2PositionX.HasValue == true)
 						{
-							client.monitor2PositionX = (monitor2PositionX == int.MinValue ? (int?)null : monitor2PositionX);
+							client.monitor2PositionX = (monitor2PositionX == int.MinValue ? null : monitor2PositionX);
 						}
 						if (monitor2PositionY.HasValue == true)
 						{
-							client.monitor2PositionY = (monitor2PositionY == int.MinValue ? (int?)null : monitor2PositionY);
+							client.monitor2PositionY = (monitor2PositionY == int.MinValue ? null : monitor2PositionY);
 						}
 						if (monitor2Rotation.HasValue == true)
 						{

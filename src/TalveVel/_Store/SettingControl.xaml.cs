@@ -618,7 +618,7 @@ namespace TalveVel._Store
 
             // Converted to minutes after midnight, the same form the loader expects. For example,
             // "04:30" becomes 270. Empty text sends null.
-            int? autoRestartTimeInt = (autoRestartTimeStr.Length > 0) ? (int?)(autoRestartTimeHour * 60 + autoRestartTime) : null;
+            int? autoRestartTimeInt = (autoRestartTimeStr.Length > 0) ? autoRestartTimeHour * 60 + autoRestartTime : null;
             // The combo index is sent directly: 0 means off, 1 means below 100 Mbps, and 2 means
             // below 1 Gbps.
             int linkSpeedAutoReboot = linkSpeedAutoRebootComboBox.SelectedIndex;
