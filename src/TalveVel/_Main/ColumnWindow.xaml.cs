@@ -51,7 +51,6 @@ namespace TalveVel._Main
             column_serverVersion.IsChecked = setting.column_serverVersion;
             column_clientOnlineCount.IsChecked = setting.column_clientOnlineCount;
             column_dumpFileCount.IsChecked = setting.column_dumpFileCount;
-            column_dumpFileCount.IsChecked = setting.column_dumpFileCount;
             column_writebackDiskFreeSize.IsChecked = setting.column_writebackDiskFreeSize;
             column_cpu.IsChecked = setting.column_cpu;
             column_memory.IsChecked = setting.column_memory;

@@ -1168,7 +1168,7 @@ namespace TalveVel._Store
 					this.addressIpTextBox.Text = addressIpStr = addressIp.ToString();
 				}
 			}
-			uint addressIp2 = wCommon.ipAddressToIpUInt(addressIp);
+			uint addressIpUInt = wCommon.ipAddressToIpUInt(addressIp);
 
 			IPAddress netmaskIp;
 			if (this.netmaskIpTextBox.Text == "(다중 값)")
@@ -1248,7 +1248,7 @@ namespace TalveVel._Store
 					this.dnsIp1TextBox.Text = dnsIp1Str = dnsIp1.ToString();
 				}
 			}
-			uint dnsIp1_2 = wCommon.ipAddressToIpUInt(dnsIp1);
+			uint dnsIp1UInt = wCommon.ipAddressToIpUInt(dnsIp1);
 
 			IPAddress dnsIp2;
 			if (this.dnsIp2TextBox.Text == "(다중 값)")
@@ -1275,7 +1275,7 @@ namespace TalveVel._Store
 					this.dnsIp2TextBox.Text = dnsIp2Str = dnsIp2.ToString();
 				}
 			}
-			uint dnsIp2_2 = wCommon.ipAddressToIpUInt(dnsIp2);
+			uint dnsIp2UInt = wCommon.ipAddressToIpUInt(dnsIp2);
 
 
 			string primaryServerId = ((this.primaryServerComboBox.SelectedItem as ComboBoxItem)?.Tag as string);
@@ -1584,14 +1584,14 @@ namespace TalveVel._Store
 						{
 							client.mac = mac;
 						}
-						client.addressIp = addressIp2;
-						if (addressIp2 != 0x00000000)
+						client.addressIp = addressIpUInt;
+						if (addressIpUInt != 0x00000000)
 						{
-							addressIp2++;
+							addressIpUInt++;
 						}
 						client.netmaskIp = wCommon.ipAddressToIpUInt(netmaskIp);
 						client.gatewayIp = wCommon.ipAddressToIpUInt(gatewayIp);
-						client.dnsIp = new List<long>() { dnsIp1_2, dnsIp2_2 };
+						client.dnsIp = new List<long>() { dnsIp1UInt, dnsIp2UInt };
 
 						client.autoRunCommand = autoRunCommand;
 						// In Add mode no multiple-value items are ever added to the combo boxes,
@@ -1653,7 +1653,7 @@ namespace TalveVel._Store
 					// Only the first client's address is compared. If that address did not change,
 					// no client's address is rewritten. If it did change, the clients get
 					// consecutive addresses in sorted order, starting from the entered value.
-					bool isChangedAddressIp = (this.clients[0].addressIp != addressIp2);
+					bool isChangedAddressIp = (this.clients[0].addressIp != addressIpUInt);
 					foreach (ObvaZa.Client client in this.clients)
 					{
 						if (mac != null)
@@ -1663,10 +1663,10 @@ namespace TalveVel._Store
 
 						if ((addressIp != null) && isChangedAddressIp)
 						{
-							client.addressIp = addressIp2;
-							if (addressIp2 != 0x00000000)
+							client.addressIp = addressIpUInt;
+							if (addressIpUInt != 0x00000000)
 							{
-								addressIp2++;
+								addressIpUInt++;
 							}
 						}
 
@@ -1690,11 +1690,11 @@ namespace TalveVel._Store
 						}
 						if (dnsIp1 != null)
 						{
-							client.dnsIp[0] = dnsIp1_2;
+							client.dnsIp[0] = dnsIp1UInt;
 						}
 						if (dnsIp2 != null)
 						{
-							client.dnsIp[1] = dnsIp2_2;
+							client.dnsIp[1] = dnsIp2UInt;
 						}
 
 						if (autoWol.HasValue == true)

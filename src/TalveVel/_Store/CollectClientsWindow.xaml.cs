@@ -66,7 +66,7 @@ namespace TalveVel._Store
 			Dispatcher.BeginInvoke((Action)(() =>
 			{
 				var oldClients = clientListView.ItemsSource as List<Client> ?? new List<Client>();
-				var checkdClients = new List<Client>();
+				var checkedClients = new List<Client>();
 
 				foreach (var newClient in newClients)
 				{
@@ -89,7 +89,7 @@ namespace TalveVel._Store
 
 						// Only clients that are not registered, not a server and not the gateway
 						// start selected.
-						if (!isRegistered && !isRegisteredServer && !isGateway) checkdClients.Add(newClient);
+						if (!isRegistered && !isRegisteredServer && !isGateway) checkedClients.Add(newClient);
 					}
 				}
 
@@ -99,7 +99,7 @@ namespace TalveVel._Store
 
 				clientListView.Focus();
 
-				foreach (var client in checkdClients) clientListView.SelectedItems.Add(client);
+				foreach (var client in checkedClients) clientListView.SelectedItems.Add(client);
 			}));
 		}
 	}

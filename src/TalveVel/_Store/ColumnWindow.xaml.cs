@@ -35,25 +35,24 @@ namespace TalveVel._Store
         private void resetButton_Click(object sender, RoutedEventArgs e)
         {
             // A new Setting supplies the default flags; nothing is saved until OK is pressed.
-            var st = new Setting();
-            store_column_isOnline.IsChecked = st.store_column_isOnline;
+            var setting = new Setting();
+            store_column_isOnline.IsChecked = setting.store_column_isOnline;
 
-            store_column_number.IsChecked = st.store_column_number;
-            store_column_groupName.IsChecked = st.store_column_groupName;
-            store_column_hostName.IsChecked = st.store_column_hostName;
-            store_column_addressIp_mac.IsChecked = st.store_column_addressIp_mac;
-            store_column_pxeSsd.IsChecked = st.store_column_pxeSsd;
-            store_column_diskRead_diskWrite.IsChecked = st.store_column_diskRead_diskWrite;
-            store_column_diskPerf.IsChecked = st.store_column_diskPerf;
-            store_column_firstFileDiskName_writebackSize.IsChecked = st.store_column_firstFileDiskName_writebackSize;
-            store_column_primaryServerName_connectedServerName.IsChecked = st.store_column_primaryServerName_connectedServerName;
-            store_column_elapsed_rdp_vnc.IsChecked = st.store_column_elapsed_rdp_vnc;
-            store_column_winVer_clientVer.IsChecked = st.store_column_winVer_clientVer;
-            store_column_baseboard_cpu_memory.IsChecked = st.store_column_baseboard_cpu_memory;
-            store_column_baseboard_cpu_memory.IsChecked = st.store_column_baseboard_cpu_memory;
-            store_column_gpu_nic.IsChecked = st.store_column_gpu_nic;
-            store_column_monitor_resolution2.IsChecked = st.store_column_monitor_resolution2;
-            store_column_status.IsChecked = st.store_column_status;
+            store_column_number.IsChecked = setting.store_column_number;
+            store_column_groupName.IsChecked = setting.store_column_groupName;
+            store_column_hostName.IsChecked = setting.store_column_hostName;
+            store_column_addressIp_mac.IsChecked = setting.store_column_addressIp_mac;
+            store_column_pxeSsd.IsChecked = setting.store_column_pxeSsd;
+            store_column_diskRead_diskWrite.IsChecked = setting.store_column_diskRead_diskWrite;
+            store_column_diskPerf.IsChecked = setting.store_column_diskPerf;
+            store_column_firstFileDiskName_writebackSize.IsChecked = setting.store_column_firstFileDiskName_writebackSize;
+            store_column_primaryServerName_connectedServerName.IsChecked = setting.store_column_primaryServerName_connectedServerName;
+            store_column_elapsed_rdp_vnc.IsChecked = setting.store_column_elapsed_rdp_vnc;
+            store_column_winVer_clientVer.IsChecked = setting.store_column_winVer_clientVer;
+            store_column_baseboard_cpu_memory.IsChecked = setting.store_column_baseboard_cpu_memory;
+            store_column_gpu_nic.IsChecked = setting.store_column_gpu_nic;
+            store_column_monitor_resolution2.IsChecked = setting.store_column_monitor_resolution2;
+            store_column_status.IsChecked = setting.store_column_status;
         }
 
         private void okButton_Click(object sender, RoutedEventArgs e)

@@ -184,23 +184,23 @@ namespace TalveVel._Store
 
 					foreach (var driveSize in driveSizeMap)
 					{
-						var volumeNameSs = new StringBuilder();
+						var volumeNameBuilder = new StringBuilder();
 
-						volumeNameSs.Append(string.Format("Volume {0}:", driveSize.Key));
+						volumeNameBuilder.Append(string.Format("Volume {0}:", driveSize.Key));
 
 						wDiskInfo.Partition volumeInfo;
 						if (volumeInfoMap.TryGetValue(driveSize.Key, out volumeInfo))
 						{
-							volumeNameSs.Append(" (" + volumeInfo.logicalDrive.volumeName + ")" + " (" + volumeInfo.logicalDrive.fileSystem + ")");
+							volumeNameBuilder.Append(" (" + volumeInfo.logicalDrive.volumeName + ")" + " (" + volumeInfo.logicalDrive.fileSystem + ")");
 						}
 
 						// Item1 is shown as the free part of Item2: 20 GB of 80 GB gives 25.0%; a
 						// zero total shows 0% instead of dividing by zero.
-						volumeNameSs.Append(string.Format(" ({0} / {1}, {2:N1}% 남음)", wCommon.byteSizeToString(driveSize.Value.Item1), wCommon.byteSizeToString(driveSize.Value.Item2), driveSize.Value.Item2 == 0 ? 0 : ((double)driveSize.Value.Item1 * 100 / driveSize.Value.Item2)));
+						volumeNameBuilder.Append(string.Format(" ({0} / {1}, {2:N1}% 남음)", wCommon.byteSizeToString(driveSize.Value.Item1), wCommon.byteSizeToString(driveSize.Value.Item2), driveSize.Value.Item2 == 0 ? 0 : ((double)driveSize.Value.Item1 * 100 / driveSize.Value.Item2)));
 
 						var listBoxItem = new ListBoxItem
 						{
-							Content = volumeNameSs.ToString(),
+							Content = volumeNameBuilder.ToString(),
 							Tag = driveSize.Key
 						};
 

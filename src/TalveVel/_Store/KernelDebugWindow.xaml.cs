@@ -239,8 +239,8 @@ namespace TalveVel._Store
 					usbTargetNameTextBox.Text = targetNameString;
 
 					//버스
-					string busParamString1 = usbBusParamTextBox.Text?.Trim();
-					if (busParamString1.Length != 0 && busParamString1.Split('.').Length != 3)
+					string usbBusParamString = usbBusParamTextBox.Text?.Trim();
+					if (usbBusParamString.Length != 0 && usbBusParamString.Split('.').Length != 3)
 					{
 						wMessageBox.show(this, "버스 파라미터 입력이 잘못되었습니다.", "버스 파라미터 입력 확인", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 						usbBusParamTextBox.Focus();
@@ -248,7 +248,7 @@ namespace TalveVel._Store
 						return;
 					}
 
-					usbBusParamTextBox.Text = busParamString1;
+					usbBusParamTextBox.Text = usbBusParamString;
 
 
 					client.debuggerType = (DebuggerType)typeComboBox.SelectedIndex;
@@ -260,7 +260,7 @@ namespace TalveVel._Store
 					client.debugUsbTargetName = targetNameString;
 					// Unlike the network case, an empty USB bus parameter is stored as an empty
 					// string, not null.
-					client.debugUsbBusParams = busParamString1;
+					client.debugUsbBusParams = usbBusParamString;
 					break;
 
 				default:
