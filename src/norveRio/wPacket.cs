@@ -37,7 +37,7 @@ namespace norveRio {
 			// A null return means not enough bytes yet, while an exception means the data is not a
 			// valid packet.
 			if(length<=0) { return null; }
-			if(length<(sign.Length+6)) { return null; }
+			if(length<(sign.Length+headerSize)) { return null; }
 
 			for(var a=0; a<sign.Length; a++) {
 				if(bytes[index+a]!=sign[a]) { throw new Exception("Packet sign is not correct."); }
