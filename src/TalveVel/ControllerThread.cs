@@ -63,7 +63,7 @@ namespace TalveVel
                 // A server with lastOnlineTime of 0 has never been seen online and is left as is;
                 // otherwise 2.5 s of silence marks it offline, e.g. timer 10000 with last 7400
                 // gives 2600 > 2500.
-                if (live.lastOnlineTime != 0 && (timer - live.lastOnlineTime) > (1000 * 2.5))
+                if (live.lastOnlineTime != 0 && (timer - live.lastOnlineTime) > WmscManager.offlineTimeoutMs)
                 {
                     i.setOffline();
                     (i.store.live.getWindow("StoreWindow") as _Store.StoreWindow)?.serverChangedAll(i._id);
