@@ -538,7 +538,7 @@ namespace TalveVel._Store
             }
 
             // Index 0 is "off", so selecting it sends disabled = true.
-            bool isDhcpDisabled = (dhcpComboBox.SelectedIndex == 0) ? true : false;
+            bool isDhcpDisabled = dhcpComboBox.SelectedIndex == 0;
 
             int dhcpDiscoverResponseCount;
             // Empty or unparsable input becomes 0, which the server treats as its default response
@@ -557,7 +557,7 @@ namespace TalveVel._Store
             }
             dhcpDiscoverResponseCountTextBox.Text = dhcpDiscoverResponseCount.ToString();
 
-            bool isPxeInputDisabled = (pxeInputComboBox.SelectedIndex == 0) ? true : false;
+            bool isPxeInputDisabled = pxeInputComboBox.SelectedIndex == 0;
             bool useVideoReg = videoRegComboBox.SelectedIndex != 0;
             int permanentWritebackPath = permanentWritebackPathComboBox.SelectedIndex;
 
